@@ -60,7 +60,7 @@ namespace LUX.Core
             try
             {
                 var manifest = JsonSerializer.Deserialize<UpdateManifest>(
-                    await _http.GetStringAsync("https://updates.example/version.json").ConfigureAwait(false));
+                    await _http.GetStringAsync(Constants.UpdateManifestUrl).ConfigureAwait(false));
 
                 if (manifest == null)
                 {

@@ -25,6 +25,10 @@ namespace LUX.Utils
         public static readonly string ApiBaseUrl =
             (Environment.GetEnvironmentVariable("LUX_API_URL") is { Length: > 0 } url ? url : "http://localhost:5080").TrimEnd('/');
 
+        /// <summary>Update manifest address, read at each check: LUX_UPDATE_URL environment variable, else the maker's manifest host.</summary>
+        public static string UpdateManifestUrl =>
+            Environment.GetEnvironmentVariable("LUX_UPDATE_URL") is { Length: > 0 } url ? url : "https://updates.example/version.json";
+
         /// <summary>Public health endpoint (no authentication).</summary>
         public static readonly string ApiHealthCheckUrl = ApiBaseUrl + "/health";
 
