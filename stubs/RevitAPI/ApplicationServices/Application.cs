@@ -38,8 +38,6 @@ namespace Autodesk.Revit.ApplicationServices
 
     public enum LanguageType
     {
-        Unknown = -1,
         English_USA = 0,
-        German = 1,
     }
 }

@@ -22,9 +22,7 @@ namespace Autodesk.Revit.DB
         // The nearest point of the bound curve.
         public IntersectionResult Project(XYZ point)
         {
-            var t = NearestParameter(point);
-            var nearest = PointAt(t);
-            return new IntersectionResult(nearest, null, nearest.DistanceTo(point), t * Length);
+            return new IntersectionResult(PointAt(NearestParameter(point)), null);
         }
 
         internal abstract XYZ PointAt(double normalizedParameter);
@@ -43,7 +41,6 @@ namespace Autodesk.Revit.DB
             _end = end;
         }
 
-        public XYZ Origin => _start;
         public XYZ Direction => (_end - _start).Normalize();
         public override double Length => _start.DistanceTo(_end);
 
@@ -85,7 +82,6 @@ namespace Autodesk.Revit.DB
         public double Radius { get; }
         public XYZ XDirection { get; }
         public XYZ YDirection { get; }
-        public XYZ Normal => XDirection.CrossProduct(YDirection);
         private double Sweep { get; }
         public override double Length => Radius * Sweep;
 
@@ -151,11 +147,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Curve> _curves;
 
-        public CurveLoop()
-        {
-            _curves = new List<Curve>();
-        }
-
         private CurveLoop(IEnumerable<Curve> curves)
         {
             _curves = new List<Curve>(curves);
@@ -173,8 +164,6 @@ namespace Autodesk.Revit.DB
 
             return new CurveLoop(curves);
         }
-
-        public void Append(Curve curve) => _curves.Add(curve);
 
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

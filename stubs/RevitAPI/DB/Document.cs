@@ -18,8 +18,6 @@ namespace Autodesk.Revit.DB
         }
 
         public string Title { get; set; }
-        public string PathName { get; set; }
-        public Autodesk.Revit.ApplicationServices.Application Application { get; set; }
         public Settings Settings { get; }
         public ProjectInfo ProjectInformation { get; }
         public BindingMap ParameterBindings { get; } = new BindingMap();
@@ -60,10 +58,8 @@ namespace Autodesk.Revit.DB
         public Transaction(Document document, string name)
         {
             _document = document;
-            Name = name;
         }
 
-        public string Name { get; }
         public TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
 
         public TransactionStatus Start()

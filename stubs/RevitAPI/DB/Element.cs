@@ -6,8 +6,6 @@ namespace Autodesk.Revit.DB
 {
     public class Element
     {
-        private readonly Dictionary<BuiltInParameter, Parameter> _parameters = new Dictionary<BuiltInParameter, Parameter>();
-
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public string Name { get; set; } = string.Empty;
         public Document Document { get; internal set; }
@@ -22,21 +20,11 @@ namespace Autodesk.Revit.DB
 
         public GeometryElement get_Geometry(Options options) => Geometry;
 
-        public Parameter get_Parameter(BuiltInParameter parameterId)
-        {
-            if (_parameters.TryGetValue(parameterId, out var parameter))
-            {
-                return parameter;
-            }
-
-            return DerivedParameter(parameterId);
-        }
+        public Parameter get_Parameter(BuiltInParameter parameterId) => DerivedParameter(parameterId);
 
         // Built-in parameters that mirror a property of the element.
         protected virtual Parameter DerivedParameter(BuiltInParameter parameterId) =>
             parameterId == BuiltInParameter.ELEM_TYPE_PARAM ? new Parameter(GetTypeId()) : null;
-
-        public void SetParameter(BuiltInParameter parameterId, Parameter parameter) => _parameters[parameterId] = parameter;
 
         public virtual ElementId GetTypeId() => ElementId.InvalidElementId;
 
@@ -133,12 +121,7 @@ namespace Autodesk.Revit.DB
 
     public class CompoundStructure
     {
-        public CompoundStructure(IList<CompoundStructureLayer> layers)
-        {
-            Layers = layers;
-        }
-
-        private IList<CompoundStructureLayer> Layers { get; }
+        private IList<CompoundStructureLayer> Layers { get; } = new List<CompoundStructureLayer>();
 
         public IList<CompoundStructureLayer> GetLayers() => new List<CompoundStructureLayer>(Layers);
 
@@ -156,11 +139,6 @@ namespace Autodesk.Revit.DB
 
     public class CompoundStructureLayer
     {
-        public CompoundStructureLayer(double width)
-        {
-            Width = width;
-        }
-
         public double Width { get; set; }
     }
 
@@ -175,11 +153,6 @@ namespace Autodesk.Revit.DB
 
     public class LocationPoint : Location
     {
-        public LocationPoint(XYZ point)
-        {
-            Point = point;
-        }
-
         public XYZ Point { get; }
     }
 

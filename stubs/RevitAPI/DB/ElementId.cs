@@ -45,8 +45,6 @@ namespace Autodesk.Revit.DB
     public static class UnitTypeId
     {
         public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
-        public static ForgeTypeId Meters { get; } = new ForgeTypeId("autodesk.unit.unit:meters-1.0.0");
-        public static ForgeTypeId Feet { get; } = new ForgeTypeId("autodesk.unit.unit:feet-1.0.0");
     }
 
     public static class SpecTypeId
@@ -74,16 +72,6 @@ namespace Autodesk.Revit.DB
                 return 304.8;
             }
 
-            if (unitTypeId == UnitTypeId.Meters)
-            {
-                return 0.3048;
-            }
-
-            if (unitTypeId == UnitTypeId.Feet)
-            {
-                return 1;
-            }
-
             throw new ArgumentException($"The stand-in does not convert unit {unitTypeId?.TypeId}.");
         }
     }
@@ -92,13 +80,6 @@ namespace Autodesk.Revit.DB
     {
         public Color(byte red, byte green, byte blue)
         {
-            Red = red;
-            Green = green;
-            Blue = blue;
         }
-
-        public byte Red { get; }
-        public byte Green { get; }
-        public byte Blue { get; }
     }
 }

@@ -11,33 +11,19 @@ namespace Autodesk.Revit.DB
         OST_Doors = -2000023,
         OST_Floors = -2000032,
         OST_Roofs = -2000035,
-        OST_Ceilings = -2000038,
-        OST_Lines = -2000051,
         OST_RoomSeparationLines = -2000066,
         OST_Furniture = -2000080,
-        OST_Columns = -2000100,
-        OST_Stairs = -2000120,
-        OST_StairsRailing = -2000126,
         OST_GenericAnnotation = -2000150,
         OST_GenericModel = -2000151,
         OST_Rooms = -2000160,
-        OST_CurtainWallPanels = -2000170,
-        OST_CurtainWallMullions = -2000171,
         OST_Grids = -2000220,
         OST_Levels = -2000240,
         OST_Dimensions = -2000260,
         OST_TextNotes = -2000300,
         OST_Casework = -2001000,
-        OST_ElectricalEquipment = -2001040,
-        OST_ElectricalFixtures = -2001060,
         OST_LightingFixtures = -2001120,
         OST_MechanicalEquipment = -2001140,
         OST_PlumbingFixtures = -2001160,
-        OST_Parking = -2001180,
-        OST_Site = -2001260,
-        OST_StructuralFraming = -2001320,
-        OST_StructuralColumns = -2001330,
-        OST_Topography = -2001340,
         OST_SpecialityEquipment = -2001350,
         OST_Planting = -2001360,
         OST_Entourage = -2001370,
@@ -46,7 +32,6 @@ namespace Autodesk.Revit.DB
 
     public enum BuiltInParameter : long
     {
-        INVALID = -1,
         FUNCTION_PARAM = -1001201,
         FLOOR_ATTR_THICKNESS_PARAM = -1001322,
         ELEM_TYPE_PARAM = -1002052,
@@ -56,35 +41,27 @@ namespace Autodesk.Revit.DB
     {
         Interior = 0,
         Exterior = 1,
-        Foundation = 2,
-        Retaining = 3,
-        Soffit = 4,
-        CoreShaft = 5,
     }
 
     public enum CategoryType
     {
-        Invalid = 0,
         Model = 1,
         Annotation = 2,
     }
 
     public enum ViewFamily
     {
-        Invalid = 0,
         ThreeDimensional = 102,
     }
 
     public enum ViewType
     {
-        Undefined = 0,
         FloorPlan = 1,
         ThreeD = 4,
     }
 
     public enum ViewDetailLevel
     {
-        Undefined = 0,
         Coarse = 1,
         Medium = 2,
         Fine = 3,
@@ -98,18 +75,12 @@ namespace Autodesk.Revit.DB
     public enum FindReferenceTarget
     {
         Element = 0,
-        Mesh = 1,
-        Edge = 2,
-        Curve = 3,
         Face = 4,
-        All = 5,
     }
 
     public enum BooleanOperationsType
     {
         Union = 0,
-        Difference = 1,
-        Intersect = 2,
     }
 
     public enum ShellLayerType

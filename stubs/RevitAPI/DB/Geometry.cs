@@ -25,19 +25,12 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
+    // Nothing in the stand-in makes one: it has the members that callers read when they meet an instance.
     public class GeometryInstance : GeometryObject
     {
-        private readonly GeometryElement _symbolGeometry;
-
-        public GeometryInstance(GeometryElement symbolGeometry, Transform transform)
-        {
-            _symbolGeometry = symbolGeometry;
-            Transform = transform;
-        }
-
         public Transform Transform { get; }
 
-        public GeometryElement GetSymbolGeometry() => _symbolGeometry;
+        public GeometryElement GetSymbolGeometry() => null;
     }
 
     public class Solid : GeometryObject
@@ -181,7 +174,7 @@ namespace Autodesk.Revit.DB
                 return null;
             }
 
-            return new IntersectionResult(Evaluate(uv), uv, Math.Abs((point - _origin).DotProduct(_normal)), 0);
+            return new IntersectionResult(Evaluate(uv), uv);
         }
 
         internal override XYZ PlaneOrigin => _origin;
@@ -303,8 +296,6 @@ namespace Autodesk.Revit.DB
             _edges = new List<Edge>(edges);
         }
 
-        public int Size => _edges.Count;
-
         public IEnumerator GetEnumerator() => _edges.GetEnumerator();
     }
 
@@ -334,18 +325,14 @@ namespace Autodesk.Revit.DB
 
     public class IntersectionResult
     {
-        internal IntersectionResult(XYZ xyzPoint, UV uvPoint, double distance, double parameter)
+        internal IntersectionResult(XYZ xyzPoint, UV uvPoint)
         {
             XYZPoint = xyzPoint;
             UVPoint = uvPoint;
-            Distance = distance;
-            Parameter = parameter;
         }
 
         public XYZ XYZPoint { get; }
         public UV UVPoint { get; }
-        public double Distance { get; }
-        public double Parameter { get; }
     }
 
     public class Options
@@ -358,10 +345,6 @@ namespace Autodesk.Revit.DB
 
     public class Reference
     {
-        public Reference(Element element) : this(element.Id, null, null)
-        {
-        }
-
         internal Reference(ElementId elementId, GeometryObject geometryObject, XYZ globalPoint)
         {
             ElementId = elementId;
@@ -409,28 +392,16 @@ namespace Autodesk.Revit.DB
         public IList<ReferenceWithContext> Find(XYZ origin, XYZ direction)
         {
             var hits = new List<ReferenceWithContext>();
-            var document = _view.Document;
-            Cast(document, Transform.Identity, origin, direction, hits);
-            if (FindReferencesInRevitLinks)
-            {
-                foreach (var link in document.Elements.OfType<RevitLinkInstance>())
-                {
-                    if (link.GetLinkDocument() != null)
-                    {
-                        Cast(link.GetLinkDocument(), link.GetTotalTransform(), origin, direction, hits);
-                    }
-                }
-            }
-
+            Cast(origin, direction, hits);
             return hits.OrderBy(h => h.Proximity).ToList();
         }
 
         public ReferenceWithContext FindNearest(XYZ origin, XYZ direction) => Find(origin, direction).FirstOrDefault();
 
-        private void Cast(Document document, Transform toModel, XYZ origin, XYZ direction, List<ReferenceWithContext> hits)
+        private void Cast(XYZ origin, XYZ direction, List<ReferenceWithContext> hits)
         {
             var unit = direction.Normalize();
-            foreach (var element in document.Elements.Where(e => _filter.PassesFilter(e)).ToList())
+            foreach (var element in _view.Document.Elements.Where(e => _filter.PassesFilter(e)).ToList())
             {
                 var geometry = element.get_Geometry(new Options { ComputeReferences = true });
                 if (geometry == null)
@@ -438,7 +409,7 @@ namespace Autodesk.Revit.DB
                     continue;
                 }
 
-                foreach (var (face, transform) in GeometryTraversal.Faces(geometry, toModel))
+                foreach (var (face, transform) in GeometryTraversal.Faces(geometry, Transform.Identity))
                 {
                     if (face is not PlanarFace planar)
                     {
@@ -483,13 +454,6 @@ namespace Autodesk.Revit.DB
                     foreach (var face in solid.FaceList)
                     {
                         yield return (face, transform);
-                    }
-                }
-                else if (item is GeometryInstance instance)
-                {
-                    foreach (var inner in Faces(instance.GetSymbolGeometry(), transform.Multiply(instance.Transform)))
-                    {
-                        yield return inner;
                     }
                 }
             }

@@ -159,7 +159,7 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        private static List<XYZ> Oriented(List<XYZ> polygon, XYZ normal, bool counterClockwise)
+        internal static List<XYZ> Oriented(List<XYZ> polygon, XYZ normal, bool counterClockwise)
         {
             var sum = XYZ.Zero;
             for (var i = 0; i < polygon.Count; i++)
@@ -232,7 +232,7 @@ namespace Autodesk.Revit.DB
             }
 
             var faces = new List<Face>();
-            var oriented = polygons.Select((p, i) => Oriented(p, direction, i == 0)).ToList();
+            var oriented = polygons.Select((p, i) => Triangulation.Oriented(p, direction, i == 0)).ToList();
             faces.Add(new PlanarFace(-direction, oriented.Select(p => Loop(Enumerable.Reverse(p).ToList())).ToList()));
             faces.Add(new PlanarFace(direction, oriented.Select(p => Loop(p.Select(v => v + shift).ToList())).ToList()));
             foreach (var polygon in oriented)
@@ -247,23 +247,6 @@ namespace Autodesk.Revit.DB
             }
 
             return new Solid(faces);
-        }
-
-        private static List<XYZ> Oriented(List<XYZ> polygon, XYZ normal, bool counterClockwise)
-        {
-            var sum = XYZ.Zero;
-            for (var i = 0; i < polygon.Count; i++)
-            {
-                sum += polygon[i].CrossProduct(polygon[(i + 1) % polygon.Count]);
-            }
-
-            var result = new List<XYZ>(polygon);
-            if (sum.DotProduct(normal) > 0 != counterClockwise)
-            {
-                result.Reverse();
-            }
-
-            return result;
         }
 
         private static CurveLoop Loop(List<XYZ> points)

@@ -18,10 +18,7 @@ namespace Autodesk.Revit.DB
     {
         internal ExternalDefinition(ExternalDefinitionCreationOptions options) : base(options.Name)
         {
-            Options = options;
         }
-
-        internal ExternalDefinitionCreationOptions Options { get; }
     }
 
     public class ExternalDefinitionCreationOptions
@@ -29,11 +26,9 @@ namespace Autodesk.Revit.DB
         public ExternalDefinitionCreationOptions(string name, ForgeTypeId dataType)
         {
             Name = name;
-            Type = dataType;
         }
 
         public string Name { get; }
-        public ForgeTypeId Type { get; }
         public bool UserModifiable { get; set; } = true;
         public bool Visible { get; set; } = true;
     }
@@ -60,18 +55,12 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException($"A group named {name} already exists.");
             }
 
-            return _groups[name] = new DefinitionGroup(name);
+            return _groups[name] = new DefinitionGroup();
         }
     }
 
     public class DefinitionGroup
     {
-        internal DefinitionGroup(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
         public Definitions Definitions { get; } = new Definitions();
     }
 
@@ -93,17 +82,11 @@ namespace Autodesk.Revit.DB
 
     public abstract class ElementBinding : Binding
     {
-        protected ElementBinding(CategorySet categories)
-        {
-            Categories = categories;
-        }
-
-        public CategorySet Categories { get; }
     }
 
     public class InstanceBinding : ElementBinding
     {
-        public InstanceBinding(CategorySet categories) : base(categories)
+        public InstanceBinding(CategorySet categories)
         {
         }
     }
@@ -139,14 +122,11 @@ namespace Autodesk.Revit.DB
         public bool MoveNext() => ++_index < _bindings.Count;
 
         public Definition Key => _bindings[_index].Key;
-        public Binding Current => _bindings[_index].Value;
     }
 
     public class CategorySet : System.Collections.IEnumerable
     {
         private readonly List<Category> _categories = new List<Category>();
-
-        public int Size => _categories.Count;
 
         public bool Insert(Category item)
         {
@@ -159,28 +139,10 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        public bool Contains(Category item) => _categories.Contains(item);
-
         public System.Collections.IEnumerator GetEnumerator() => _categories.GetEnumerator();
     }
 
-    public class ElementSet : System.Collections.IEnumerable
+    public class ElementSet
     {
-        private readonly List<Element> _elements = new List<Element>();
-
-        public int Size => _elements.Count;
-
-        public bool Insert(Element element)
-        {
-            if (_elements.Contains(element))
-            {
-                return false;
-            }
-
-            _elements.Add(element);
-            return true;
-        }
-
-        public System.Collections.IEnumerator GetEnumerator() => _elements.GetEnumerator();
     }
 }

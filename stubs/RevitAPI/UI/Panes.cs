@@ -1,6 +1,7 @@
 // Stand-in for the Revit API (Autodesk.Revit.UI dockable panes and ribbon), not Autodesk's code:
-// panes and buttons that hold what is registered and set on them. Image and element properties are
-// typed object here, so that the stand-in needs no WPF (Revit types them ImageSource and FrameworkElement).
+// panes that keep whether they are shown, and buttons that hold what is set on them. Image and element
+// properties are typed object here, so that the stand-in needs no WPF (Revit types them ImageSource and
+// FrameworkElement).
 using System;
 using System.Collections.Generic;
 
@@ -24,12 +25,8 @@ namespace Autodesk.Revit.UI
 
     public enum DockPosition
     {
-        Top = 0,
-        Left = 1,
         Right = 2,
-        Bottom = 3,
         Floating = 4,
-        Tabbed = 5,
     }
 
     public class DockablePaneId
@@ -48,23 +45,16 @@ namespace Autodesk.Revit.UI
         private static readonly Dictionary<Guid, DockablePane> Panes = new Dictionary<Guid, DockablePane>();
         private bool _shown;
 
-        private DockablePane(DockablePaneId id, string title, DockablePaneProviderData data)
+        private DockablePane()
         {
-            Id = id;
-            Title = title;
-            Data = data;
             _shown = true;
         }
-
-        public DockablePaneId Id { get; }
-        public string Title { get; }
-        public DockablePaneProviderData Data { get; }
 
         public void Show() => _shown = true;
         public void Hide() => _shown = false;
         public bool IsShown() => _shown;
 
-        internal static void Register(DockablePaneId id, string title, IDockablePaneProvider provider)
+        internal static void Register(DockablePaneId id, IDockablePaneProvider provider)
         {
             if (Panes.ContainsKey(id.Guid))
             {
@@ -73,7 +63,7 @@ namespace Autodesk.Revit.UI
 
             var data = new DockablePaneProviderData();
             provider.SetupDockablePane(data);
-            Panes[id.Guid] = new DockablePane(id, title, data);
+            Panes[id.Guid] = new DockablePane();
         }
 
         internal static DockablePane Registered(DockablePaneId id) =>
@@ -84,22 +74,8 @@ namespace Autodesk.Revit.UI
 
     public class RibbonPanel
     {
-        internal RibbonPanel(string tabName, string name)
-        {
-            TabName = tabName;
-            Name = name;
-        }
-
-        public string TabName { get; }
-        public string Name { get; }
-        public List<RibbonItem> Items { get; } = new List<RibbonItem>();
-
-        public RibbonItem AddItem(RibbonItemData itemData)
-        {
-            RibbonItem item = itemData is PushButtonData data ? new PushButton(data) : throw new NotSupportedException();
-            Items.Add(item);
-            return item;
-        }
+        public RibbonItem AddItem(RibbonItemData itemData) =>
+            itemData is PushButtonData data ? new PushButton(data) : throw new NotSupportedException();
 
         public void AddSeparator()
         {
@@ -108,62 +84,42 @@ namespace Autodesk.Revit.UI
 
     public abstract class RibbonItemData
     {
-        protected RibbonItemData(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
         public string ToolTip { get; set; }
     }
 
     public abstract class ButtonData : RibbonItemData
     {
-        protected ButtonData(string name, string text) : base(name)
-        {
-            Text = text;
-        }
-
-        public string Text { get; set; }
         public object LargeImage { get; set; }
         public object Image { get; set; }
     }
 
     public class PushButtonData : ButtonData
     {
-        public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text)
+        public PushButtonData(string name, string text, string assemblyName, string className)
         {
-            AssemblyName = assemblyName;
-            ClassName = className;
         }
 
-        public string AssemblyName { get; }
-        public string ClassName { get; }
         public string AvailabilityClassName { get; set; }
     }
 
     public abstract class RibbonItem
     {
-        protected RibbonItem(string name, string toolTip)
+        protected RibbonItem(string toolTip)
         {
-            Name = name;
             ToolTip = toolTip;
         }
 
-        public string Name { get; }
         public string ToolTip { get; set; }
     }
 
     public abstract class RibbonButton : RibbonItem
     {
-        protected RibbonButton(ButtonData data) : base(data.Name, data.ToolTip)
+        protected RibbonButton(ButtonData data) : base(data.ToolTip)
         {
-            ItemText = data.Text;
             LargeImage = data.LargeImage;
             Image = data.Image;
         }
 
-        public string ItemText { get; set; }
         public object LargeImage { get; set; }
         public object Image { get; set; }
     }
@@ -172,13 +128,6 @@ namespace Autodesk.Revit.UI
     {
         internal PushButton(PushButtonData data) : base(data)
         {
-            ClassName = data.ClassName;
-            AssemblyName = data.AssemblyName;
-            AvailabilityClassName = data.AvailabilityClassName;
         }
-
-        public string ClassName { get; }
-        public string AssemblyName { get; }
-        public string AvailabilityClassName { get; set; }
     }
 }

@@ -39,20 +39,13 @@ namespace Autodesk.Revit.UI
     public enum TaskDialogCommonButtons
     {
         None = 0,
-        Ok = 1,
         Yes = 2,
         No = 4,
-        Cancel = 8,
-        Retry = 16,
-        Close = 32,
     }
 
     public enum TaskDialogResult
     {
         None = 0,
-        Ok = 1,
-        Cancel = 2,
-        Retry = 4,
         Yes = 6,
         No = 7,
         Close = 8,

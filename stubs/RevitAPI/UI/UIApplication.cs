@@ -10,10 +10,8 @@ namespace Autodesk.Revit.UI
     {
         public UIApplication(Application application)
         {
-            Application = application;
         }
 
-        public Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }
         public IntPtr MainWindowHandle { get; set; }
 
@@ -34,17 +32,11 @@ namespace Autodesk.Revit.UI
 
     public class UIControlledApplication
     {
-        public UIControlledApplication(Autodesk.Revit.ApplicationServices.ControlledApplication controlledApplication)
-        {
-            ControlledApplication = controlledApplication;
-        }
-
         public Autodesk.Revit.ApplicationServices.ControlledApplication ControlledApplication { get; }
         public System.Collections.Generic.List<string> RibbonTabs { get; } = new System.Collections.Generic.List<string>();
-        public System.Collections.Generic.List<RibbonPanel> RibbonPanels { get; } = new System.Collections.Generic.List<RibbonPanel>();
 
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) =>
-            DockablePane.Register(id, title, provider);
+            DockablePane.Register(id, provider);
 
         public void CreateRibbonTab(string tabName)
         {
@@ -63,9 +55,7 @@ namespace Autodesk.Revit.UI
                 throw new Autodesk.Revit.Exceptions.ArgumentException($"There is no tab named {tabName}.");
             }
 
-            var panel = new RibbonPanel(tabName, panelName);
-            RibbonPanels.Add(panel);
-            return panel;
+            return new RibbonPanel();
         }
     }
 
@@ -87,11 +77,6 @@ namespace Autodesk.Revit.UI
 
     public class ExternalCommandData
     {
-        public ExternalCommandData(UIApplication application)
-        {
-            Application = application;
-        }
-
         public UIApplication Application { get; }
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for the Revit API (Autodesk.Revit.DB.Analysis, the analysis visualisation framework), not Autodesk's code:
-// a spatial field manager per view that keeps the primitives, values and result schemas it is given.
+// a spatial field manager per view that keeps the result schemas it is given and the indices of its primitives.
 using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB.Analysis
@@ -7,18 +7,12 @@ namespace Autodesk.Revit.DB.Analysis
     public class SpatialFieldManager : Element
     {
         private readonly List<AnalysisResultSchema> _schemas = new List<AnalysisResultSchema>();
-        private readonly Dictionary<int, (Reference Reference, FieldDomainPoints Points, FieldValues Values, int ResultIndex)> _primitives =
-            new Dictionary<int, (Reference, FieldDomainPoints, FieldValues, int)>();
+        private readonly HashSet<int> _primitives = new HashSet<int>();
         private int _nextPrimitive;
 
-        private SpatialFieldManager(View view, int numberOfMeasurements)
+        private SpatialFieldManager()
         {
-            View = view;
-            NumberOfMeasurements = numberOfMeasurements;
         }
-
-        public View View { get; }
-        public int NumberOfMeasurements { get; }
 
         public static SpatialFieldManager GetSpatialFieldManager(View view) => view.SpatialFieldManager;
 
@@ -29,7 +23,7 @@ namespace Autodesk.Revit.DB.Analysis
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The view already has a spatial field manager.");
             }
 
-            var manager = new SpatialFieldManager(view, numberOfMeasurements);
+            var manager = new SpatialFieldManager();
             view.Document.AddElement(manager);
             return view.SpatialFieldManager = manager;
         }
@@ -39,18 +33,16 @@ namespace Autodesk.Revit.DB.Analysis
         public int AddSpatialFieldPrimitive(Reference reference)
         {
             var index = _nextPrimitive++;
-            _primitives[index] = (reference, null, null, -1);
+            _primitives.Add(index);
             return index;
         }
 
         public void UpdateSpatialFieldPrimitive(int idx, FieldDomainPoints fieldDomainPoints, FieldValues fieldValues, int resultIndex)
         {
-            if (!_primitives.ContainsKey(idx) || resultIndex < 0 || resultIndex >= _schemas.Count)
+            if (!_primitives.Contains(idx) || resultIndex < 0 || resultIndex >= _schemas.Count)
             {
                 throw new Autodesk.Revit.Exceptions.ArgumentException("Unknown primitive or result index.");
             }
-
-            _primitives[idx] = (_primitives[idx].Reference, fieldDomainPoints, fieldValues, resultIndex);
         }
 
         public IList<int> GetRegisteredResults()
@@ -82,11 +74,9 @@ namespace Autodesk.Revit.DB.Analysis
         public AnalysisResultSchema(string name, string description)
         {
             Name = name;
-            Description = description;
         }
 
         public string Name { get; }
-        public string Description { get; }
         public ElementId AnalysisDisplayStyleId { get; set; } = ElementId.InvalidElementId;
     }
 
@@ -98,58 +88,39 @@ namespace Autodesk.Revit.DB.Analysis
     {
         public FieldDomainPointsByXYZ(IList<XYZ> points)
         {
-            Points = new List<XYZ>(points);
         }
-
-        public IList<XYZ> Points { get; }
     }
 
     public class FieldDomainPointsByUV : FieldDomainPoints
     {
         public FieldDomainPointsByUV(IList<UV> points)
         {
-            Points = new List<UV>(points);
         }
-
-        public IList<UV> Points { get; }
     }
 
     public class FieldValues
     {
         public FieldValues(IList<ValueAtPoint> values)
         {
-            Values = new List<ValueAtPoint>(values);
         }
-
-        public IList<ValueAtPoint> Values { get; }
     }
 
     public class ValueAtPoint
     {
         public ValueAtPoint(IList<double> values)
         {
-            Values = new List<double>(values);
         }
-
-        public IList<double> Values { get; }
     }
 
     public class AnalysisDisplayStyle : Element
     {
-        public AnalysisDisplayColorSettings ColorSettings { get; private set; }
-        public AnalysisDisplayLegendSettings LegendSettings { get; private set; }
-
         public static AnalysisDisplayStyle CreateAnalysisDisplayStyle(Document document, string name,
             AnalysisDisplayMarkersAndTextSettings markersAndTextSettings, AnalysisDisplayColorSettings colorSettings,
-            AnalysisDisplayLegendSettings legendSettings) => Create(document, name, colorSettings, legendSettings);
+            AnalysisDisplayLegendSettings legendSettings) => document.AddElement(new AnalysisDisplayStyle { Name = name });
 
         public static AnalysisDisplayStyle CreateAnalysisDisplayStyle(Document document, string name,
             AnalysisDisplayColoredSurfaceSettings coloredSurfaceSettings, AnalysisDisplayColorSettings colorSettings,
-            AnalysisDisplayLegendSettings legendSettings) => Create(document, name, colorSettings, legendSettings);
-
-        private static AnalysisDisplayStyle Create(Document document, string name,
-            AnalysisDisplayColorSettings colorSettings, AnalysisDisplayLegendSettings legendSettings) =>
-            document.AddElement(new AnalysisDisplayStyle { Name = name, ColorSettings = colorSettings, LegendSettings = legendSettings });
+            AnalysisDisplayLegendSettings legendSettings) => document.AddElement(new AnalysisDisplayStyle { Name = name });
     }
 
     public class AnalysisDisplayMarkersAndTextSettings
@@ -166,27 +137,20 @@ namespace Autodesk.Revit.DB.Analysis
 
     public class AnalysisDisplayColorSettings
     {
-        private List<AnalysisDisplayColorEntry> _intermediateColors = new List<AnalysisDisplayColorEntry>();
-
         public Color MaxColor { get; set; }
         public Color MinColor { get; set; }
         public AnalysisDisplayStyleColorSettingsType ColorSettingsType { get; set; }
 
-        public IList<AnalysisDisplayColorEntry> GetIntermediateColors() => _intermediateColors;
-
-        public void SetIntermediateColors(IList<AnalysisDisplayColorEntry> map) => _intermediateColors = new List<AnalysisDisplayColorEntry>(map);
+        public void SetIntermediateColors(IList<AnalysisDisplayColorEntry> map)
+        {
+        }
     }
 
     public class AnalysisDisplayColorEntry
     {
         public AnalysisDisplayColorEntry(Color color, double value)
         {
-            Color = color;
-            Value = value;
         }
-
-        public Color Color { get; }
-        public double Value { get; }
     }
 
     public class AnalysisDisplayLegendSettings
@@ -198,19 +162,15 @@ namespace Autodesk.Revit.DB.Analysis
     public enum AnalysisDisplayStyleMarkerType
     {
         Square = 0,
-        Circle = 1,
-        Triangle = 2,
     }
 
     public enum AnalysisDisplayStyleMarkerTextLabelType
     {
         ShowAll = 0,
-        ShowNone = 1,
     }
 
     public enum AnalysisDisplayStyleColorSettingsType
     {
         GradientColor = 0,
-        SolidColorRanges = 1,
     }
 }
