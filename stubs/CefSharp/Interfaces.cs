@@ -1,7 +1,6 @@
 // Stand-in for CefSharp (namespace CefSharp), not CefSharp's code:
 // the handler and browser interfaces that the callers name, and the script-binding repository.
 using System.Collections.Generic;
-using System.Threading.Tasks;
 
 namespace CefSharp
 {
@@ -27,29 +26,15 @@ namespace CefSharp
 
     public enum WindowOpenDisposition
     {
-        Unknown = 0,
-        CurrentTab = 1,
-        SingletonTab = 2,
-        NewForegroundTab = 3,
-        NewBackgroundTab = 4,
-        NewPopup = 5,
-        NewWindow = 6,
     }
 
     public interface IChromiumWebBrowserBase
     {
-        string Address { get; }
-        bool IsBrowserInitialized { get; }
-        IJavascriptObjectRepository JavascriptObjectRepository { get; }
-
         void LoadUrl(string url);
-        Task<JavascriptResponse> EvaluateScriptAsync(string script);
     }
 
     public interface IWebBrowser : IChromiumWebBrowserBase
     {
-        IContextMenuHandler MenuHandler { get; set; }
-        ILifeSpanHandler LifeSpanHandler { get; set; }
     }
 
     public interface IContextMenuHandler
@@ -71,7 +56,6 @@ namespace CefSharp
     {
         public bool Success { get; set; }
         public string Message { get; set; }
-        public object Result { get; set; }
     }
 
     public class BindingOptions
@@ -96,8 +80,6 @@ namespace CefSharp
         private readonly Dictionary<string, object> _objects = new Dictionary<string, object>();
 
         public JavascriptBindingSettings Settings { get; } = new JavascriptBindingSettings();
-
-        public IReadOnlyDictionary<string, object> BoundObjects => _objects;
 
         public void Register(string name, object objectToBind, BindingOptions options)
         {

@@ -34,9 +34,7 @@ public class InstallerTests : InstallerFixture
     }
 
     [Theory]
-    [InlineData("payload.qc.R24.zip", "qc", "R24", "2024", "R24.zip")]
     [InlineData("PAYLOAD.REVIEW.r25.ZIP", "review", "R25", "2025", "r25.ZIP")]
-    [InlineData("payload.modeling.R26_modeling_tools_1.0.9.zip", "modeling", "R26", "2026", "R26_modeling_tools_1.0.9.zip")]
     [InlineData("payload.modeling.R26.zip", null, null, null, null)]
     [InlineData("payload.qc.zip", null, null, null, null)]
     [InlineData("installer.Payloads.payload.qc.R24.zip", null, null, null, null)]

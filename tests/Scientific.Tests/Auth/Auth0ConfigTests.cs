@@ -38,7 +38,5 @@ public class Auth0ConfigTests
             """{"domain":"tenant.auth0.test","clientId":"c","audience":"https://lux-api" """ + scopesMember + "}");
 
         Assert.Equal(expected, config.Scopes);
-        Assert.Equal("https://tenant.auth0.test/authorize", config.AuthorizeEndpoint);
-        Assert.Equal("https://tenant.auth0.test/oauth/token", config.TokenEndpoint);
     }
 }

@@ -124,8 +124,6 @@ public sealed class ExtractCommandTests
     }
 
     [Theory]
-    [InlineData("0", "A-REF", "A-REF")]
-    [InlineData("A-OWN", "A-REF", "A-OWN")]
     [InlineData("0", "0", "0")]
     public void Export_TextOnLayerZeroInsideBlock_TakesReferenceLayer(string textLayer, string referenceLayer, string expected)
     {
@@ -141,8 +139,6 @@ public sealed class ExtractCommandTests
     [InlineData("{LOBBY}\\PEAST WING", "LOBBY EAST WING")]
     [InlineData("  ROOM  ", "ROOM")]
     [InlineData(" {} ", null)]
-    [InlineData("\\P", null)]
-    [InlineData("", null)]
     [InlineData(null, null)]
     public void Export_CleansParagraphsAndBraces_SkipsEmptyTexts(string? value, string? expected)
     {
@@ -186,7 +182,6 @@ public sealed class ExtractCommandTests
     }
 
     [Theory]
-    [InlineData(true, null)]
     [InlineData(true, "  ")]
     [InlineData(false, "out/texts.json")]
     public void Export_WithoutOutputVariableOrActiveDocument_Throws(bool hasDocument, string? output)

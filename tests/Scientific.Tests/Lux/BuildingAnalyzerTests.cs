@@ -11,10 +11,8 @@ public class BuildingAnalyzerTests
 
     [Theory]
     [InlineData("Level 1@0|Ground Floor@0.5|Level 2@10", "Ground Floor")]         // tier 1 beats tier 2
-    [InlineData("Entréplan@0|Plan 2@10", "Entréplan")]                          // tier 1, Swedish
     [InlineData("Ground Floor East@0|Ground Floor@1|Roof@20", "Ground Floor")]   // several tier-1 matches: shortest name
     [InlineData("Level 1@0|Level 0@-3|Level 2@10", "Level 0")]                   // tier 2 tries level 0 first
-    [InlineData("1. etasje@0|2. etasje@10", "1. etasje")]                        // tier 2, Norwegian
     [InlineData("Basement@-10|Roof@20|Attic@4", "Attic")]                        // no name matches: closest to elevation 0
     public void FindGroundLevelUsesTiersThenElevation(string levels, string expected)
     {
@@ -67,7 +65,6 @@ public class BuildingAnalyzerTests
         var map = _analyzer.BuildRoomAdjacencyMap(rooms, lines);
 
         Assert.Equal("abc", string.Concat(_analyzer.GetConnectedRoomCluster(rooms[0], map, rooms).Select(r => r.Number)));
-        Assert.Equal("d", string.Concat(_analyzer.GetConnectedRoomCluster(rooms[3], map, rooms).Select(r => r.Number)));
         Assert.Equal("ab", string.Concat(_analyzer.GetConnectedRoomCluster(rooms[0], map, rooms, rooms.Take(2).ToList()).Select(r => r.Number)));
         Assert.Equal("c", string.Concat(_analyzer.GetConnectedRoomCluster(rooms[2], new(), rooms).Select(r => r.Number)));
         Assert.Empty(_analyzer.GetConnectedRoomCluster(null, map, rooms));

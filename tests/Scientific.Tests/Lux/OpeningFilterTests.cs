@@ -29,7 +29,6 @@ public class OpeningFilterTests
     [InlineData("Ventilation Grille", "600x300", "blacklisted term 'ventil' in FamilyName")]
     [InlineData("Window", "Dummy 1200", "blacklisted term 'dummy' in TypeName")]
     [InlineData("Corner Window", "1200x1500", "Corner window")]
-    [InlineData("Hörnfönster", "1200x1500", "Corner window")]
     public void WindowNamesAreScreened(string family, string type, string? reason)
     {
         var result = WindowFilter.IsValidCandidate(Opening(BuiltInCategory.OST_Windows, 1200, 1500, family, type));

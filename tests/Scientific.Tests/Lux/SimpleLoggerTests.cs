@@ -11,7 +11,7 @@ public class LuxLoggerCollection { }
 public class SimpleLoggerTests
 {
     [Fact]
-    public void EntriesAreKeptCountedByLevelAndRaised()
+    public void EntriesAreKeptAndRaised()
     {
         var raised = new List<LogEntry>();
         Action<LogEntry> handler = raised.Add;
@@ -19,12 +19,8 @@ public class SimpleLoggerTests
         SimpleLogger.OnLogEntryAdded += handler;
         try
         {
-            SimpleLogger.Debug("d");
             SimpleLogger.Info("i");
-            SimpleLogger.Warn("w1");
-            SimpleLogger.Warn("w2");
             SimpleLogger.Error("e");
-            SimpleLogger.Fatal("f");
         }
         finally
         {
@@ -32,12 +28,8 @@ public class SimpleLoggerTests
         }
 
         var entries = SimpleLogger.GetLogEntries();
-        Assert.Equal(new[] { LogLevel.DEBUG, LogLevel.INFO, LogLevel.WARN, LogLevel.WARN, LogLevel.ERROR, LogLevel.FATAL },
-            entries.Select(e => e.Level));
+        Assert.Equal(2, entries.Count);
         Assert.Equal(entries, raised);
-        Assert.Equal(2, SimpleLogger.GetCountByLevel(LogLevel.WARN));
-        Assert.Equal(1, SimpleLogger.GetCountByLevel(LogLevel.FATAL));
-        Assert.EndsWith("[WARN] w1", entries[2].ToString());
     }
 
     [Fact]

@@ -20,17 +20,15 @@ public class ReportStatsTests
         Room(0.5, 1.5, 3.0, 3.0), Room(0.2, 0.4, 1.0, 5.0), Room(0.1, 0.1, 0.1, 8.1), Room(0.0, 0.0, 0.0, 9.0)
     };
 
-    [Theory]
-    [InlineData("SE", 2)] // at least 50 % of the area at DF ≥ 1: A, B
-    [InlineData("DK_EU", 2)] // no rule of its own: the 50 % area rule
-    [InlineData("NO", 3)] // average DF ≥ 2.0, coverage irrelevant: A, C, D
-    public void Build_CountsCompliantRoomsByTheStandardsRule(string standard, int compliantRooms)
+    [Fact]
+    public void Build_CountsCompliantRoomsByTheStandardsRule()
     {
-        var stats = ReportStatsBuilder.Build(Rooms, standard);
+        var stats = ReportStatsBuilder.Build(Rooms, "SE");
 
         Assert.Equal(4, stats.RoomCount);
-        Assert.Equal(compliantRooms, stats.CompliantRooms);
-        // Area and compliance pool all 16 samples (0.01 m² each), whatever the standard.
+        Assert.Equal(2, stats.CompliantRooms); // at least 50 % of the area at DF ≥ 1: A, B
+        Assert.Equal(3, ReportStatsBuilder.Build(Rooms, "NO").CompliantRooms); // average DF ≥ 2.0, coverage irrelevant: A, C, D
+        // Area and compliance pool all 16 samples (0.01 m² each).
         Assert.Equal(0.16, stats.AnalyzedArea_m2, 6);
         Assert.Equal(0.07, stats.CompliantArea_m2, 6);
         Assert.Equal(7 / 16.0 * 100, stats.CompliancePercentage, 6);

@@ -13,13 +13,8 @@ namespace LUX.Commands
         private readonly AuthService _auth;
 
         public RequiresAuthAvailability()
-            : this(AuthService.Instance)
         {
-        }
-
-        internal RequiresAuthAvailability(AuthService auth)
-        {
-            _auth = auth;
+            _auth = AuthService.Instance;
         }
 
         public bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories)

@@ -1,7 +1,6 @@
 // Stand-in for CefSharp's WPF browser control (CefSharp.Wpf.HwndHost.ChromiumWebBrowser), not CefSharp's code:
-// a WPF element that keeps its address, the objects bound to it and the scripts it was asked to run.
+// a WPF element that keeps its address and the objects bound to it.
 // There is no browser process here, so the browser never becomes initialized and no script runs.
-using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 
@@ -9,8 +8,6 @@ namespace CefSharp.Wpf.HwndHost
 {
     public class ChromiumWebBrowser : FrameworkElement, IWebBrowser
     {
-        private readonly List<string> _scripts = new List<string>();
-
         public ChromiumWebBrowser(string initialAddress)
         {
             Address = initialAddress;
@@ -21,13 +18,11 @@ namespace CefSharp.Wpf.HwndHost
         public IJavascriptObjectRepository JavascriptObjectRepository { get; } = new JavascriptObjectRepository();
         public IContextMenuHandler MenuHandler { get; set; }
         public ILifeSpanHandler LifeSpanHandler { get; set; }
-        public IReadOnlyList<string> Scripts => _scripts;
 
         public void LoadUrl(string url) => Address = url;
 
         public Task<JavascriptResponse> EvaluateScriptAsync(string script)
         {
-            _scripts.Add(script);
             return Task.FromResult(new JavascriptResponse { Success = false, Message = "The stand-in has no JavaScript engine." });
         }
     }
