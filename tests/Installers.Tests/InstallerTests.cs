@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Installers.Tests;
@@ -15,6 +17,8 @@ public class InstallerTests : InstallerFixture
 
     private static object Module(object payload) => Get(payload, "Module")!;
 
+    private static object Field(object item, string field) => item.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(item)!;
+
     [Fact]
     public void FindsEmbeddedPayloadsAndInstallsTheChosenOne()
     {
@@ -23,11 +27,38 @@ public class InstallerTests : InstallerFixture
             new[] { "modeling 2025", "modeling 2026", "qc 2025", "qc 2026", "review 2025", "review 2026" },
             payloads.Select(p => $"{Get(Module(p), "PanelId")} {Get(p, "RevitVersion")}"));
 
-        var qc2026 = payloads.Single(p => (string)Get(Module(p), "PanelId")! == "qc" && (string)Get(p, "RevitVersion")! == "2026");
-        Call(Program, "Install", qc2026, TempRoot, null);
+        // As Main does: the selection form over all payloads; QC and Review ticked for Revit 2026 only, then Install clicked.
+        using var form = (Form)Activator.CreateInstance(Type.GetType("PriteVo.Program+InstallerSelectionForm, installer", throwOnError: true)!, Call(Program, "GetPayloads"))!;
+        var panels = (CheckedListBox)Field(form, "_panelList");
+        var versions = (CheckedListBox)Field(form, "_versionList");
+        form.Shown += (_, _) =>
+        {
+            panels.SetItemChecked(panels.FindStringExact("Modeling"), false);
+            versions.SetItemChecked(versions.FindStringExact("2026"), true);
+            ((Button)Field(form, "_installButton")).PerformClick();
+        };
+        // Closes the message boxes the installer shows, which would otherwise wait for a click, and the form once an install failed.
+        using var dismiss = new Timer();
+        dismiss.Tick += (_, _) =>
+        {
+            var boxes = Application.OpenForms.Cast<Form>().Where(f => f != form && f.Modal).ToArray();
+            foreach (var box in boxes)
+            {
+                box.Close();
+            }
+
+            if (boxes.Length == 0 && (int)Get(form, "ExitCode")! != 0)
+            {
+                form.Close();
+            }
+        };
+        dismiss.Start();
+        form.ShowDialog();
+        Assert.Equal(0, Get(form, "ExitCode"));
 
         var addins = AddinsFolder("2026");
-        Assert.Equal(new[] { "A.nD Plus BIM QC.addin" }, Directory.GetFiles(addins).Select(Path.GetFileName));
+        Assert.Equal(new[] { "A.nD Plus BIM QC.addin", "ModelDwgReviewAddin.addin" }, Directory.GetFiles(addins).Select(Path.GetFileName).OrderBy(name => name));
+        Assert.Equal(new[] { "A.nD Plus BIM QC", "ModelDwgReviewAddin" }, Directory.GetDirectories(addins).Select(Path.GetFileName).OrderBy(name => name));
         Assert.Contains(@"A.nD Plus BIM QC\Parameter_qc.dll", File.ReadAllText(Path.Combine(addins, "A.nD Plus BIM QC.addin")));
         Assert.True(File.Exists(Path.Combine(addins, "A.nD Plus BIM QC", "placeholder.txt")));
         Assert.False(Directory.Exists(AddinsFolder("2025")));
