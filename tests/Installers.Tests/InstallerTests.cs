@@ -36,6 +36,7 @@ public class InstallerTests : InstallerFixture
             panels.SetItemChecked(panels.FindStringExact("Modeling"), false);
             versions.SetItemChecked(versions.FindStringExact("2026"), true);
             ((Button)Field(form, "_installButton")).PerformClick();
+            form.Close(); // the title-bar close box while the install runs: refused until it is done
         };
         // Closes the message boxes the installer shows, which would otherwise wait for a click, and the form once an install failed.
         using var dismiss = new Timer();
@@ -55,6 +56,7 @@ public class InstallerTests : InstallerFixture
         dismiss.Start();
         form.ShowDialog();
         Assert.Equal(0, Get(form, "ExitCode"));
+        Assert.Equal(DialogResult.OK, form.DialogResult);
 
         var addins = AddinsFolder("2026");
         Assert.Equal(new[] { "A.nD Plus BIM QC.addin", "ModelDwgReviewAddin.addin" }, Directory.GetFiles(addins).Select(Path.GetFileName).OrderBy(name => name));

@@ -221,6 +221,7 @@ internal static class Program
         private readonly Label _progressLabel = new();
         private readonly Button _installButton = new();
         private readonly Button _cancelButton = new();
+        private bool _isInstalling;
         public int ExitCode { get; private set; }
 
         public InstallerSelectionForm(List<Payload> payloads)
@@ -339,6 +340,7 @@ internal static class Program
 
             AcceptButton = _installButton;
             CancelButton = _cancelButton;
+            FormClosing += (_, e) => e.Cancel |= _isInstalling && DialogResult != DialogResult.OK;
         }
 
         private async Task InstallSelectedAsync()
@@ -457,6 +459,7 @@ internal static class Program
                 return;
             }
 
+            _isInstalling = isInstalling;
             _panelList.Enabled = !isInstalling;
             _versionList.Enabled = !isInstalling;
             _installButton.Enabled = !isInstalling;
