@@ -55,7 +55,9 @@ namespace LUX.Core
                     return null;
                 }
 
-                cluster.MergedBoundingBox = cluster.MergedSolid.GetBoundingBox();
+                // The solid's box is given in its own frame: keep it in model coordinates, as a room's box is
+                var mergedBox = cluster.MergedSolid.GetBoundingBox();
+                cluster.MergedBoundingBox = new BoundingBoxXYZ { Min = mergedBox.Transform.OfPoint(mergedBox.Min), Max = mergedBox.Transform.OfPoint(mergedBox.Max) };
                 SimpleLogger.Debug($"[RoomGeometryMerger] Merged solid created with volume {cluster.MergedSolid.Volume:F2} ft³");
 
                 cluster.MergedPolygon = ExtractFloorPolygon(cluster.MergedSolid, primaryRoom);
@@ -281,7 +283,7 @@ namespace LUX.Core
 
                     foreach (Edge edge in loop)
                     {
-                        loopPoints.Add(edge.AsCurve().GetEndPoint(0));
+                        loopPoints.Add(edge.AsCurveFollowingFace(bottomFace).GetEndPoint(0));
                     }
 
                     double area = CalculatePolygonArea(loopPoints);
@@ -302,7 +304,7 @@ namespace LUX.Core
                 var polygon = new List<double[]>();
                 foreach (Edge edge in outerEdgeLoop)
                 {
-                    var point = edge.AsCurve().GetEndPoint(0);
+                    var point = edge.AsCurveFollowingFace(bottomFace).GetEndPoint(0);
                     polygon.Add(new double[] { point.X, point.Y });
                 }
 

@@ -182,7 +182,7 @@ namespace Autodesk.Revit.DB
         internal override IList<List<XYZ>> Polygons => _loops.Select(l => l.ToPolygon()).ToList();
 
         internal override IList<List<Edge>> EdgeLoopList =>
-            _loops.Select(loop => loop.Select(curve => new Edge(curve)).ToList()).ToList();
+            _loops.Select(loop => loop.Select(curve => new Edge(curve, this)).ToList()).ToList();
 
         internal UV ToUV(XYZ point)
         {
@@ -273,18 +273,35 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => _faces.GetEnumerator();
     }
 
+    // An edge has one direction of its own, shared by the two faces that meet at it, so it runs against one of them:
+    // here it runs from its lexicographically smaller end (X, then Y, then Z).
     public class Edge : GeometryObject
     {
         private readonly Curve _curve;
+        private readonly Face _face;
 
-        internal Edge(Curve curve)
+        // curve runs as the loop of face.
+        internal Edge(Curve curve, Face face)
         {
             _curve = curve;
+            _face = face;
         }
 
         public IList<XYZ> Tessellate() => _curve.Tessellate();
 
-        public Curve AsCurve() => _curve;
+        public Curve AsCurve() => RunsAsOwn(_curve) ? _curve : Reversed(_curve);
+
+        public Curve AsCurveFollowingFace(Face faceForDirection) => faceForDirection == _face ? _curve : Reversed(_curve);
+
+        private static bool RunsAsOwn(Curve curve)
+        {
+            XYZ a = curve.GetEndPoint(0), b = curve.GetEndPoint(1);
+            return a.X != b.X ? a.X < b.X : a.Y != b.Y ? a.Y < b.Y : a.Z <= b.Z;
+        }
+
+        private static Curve Reversed(Curve curve) => curve is Line
+            ? Line.CreateBound(curve.GetEndPoint(1), curve.GetEndPoint(0))
+            : Arc.Create(curve.GetEndPoint(1), curve.GetEndPoint(0), curve.Evaluate(0.5, true));
     }
 
     public class EdgeArray : IEnumerable

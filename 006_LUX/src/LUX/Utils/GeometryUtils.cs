@@ -48,11 +48,13 @@ namespace LUX.Utils
             var allSolids = GetAllSolids(geomElem);
             if (!allSolids.Any()) return null;
             
-            // Combine all solids into one bounding box
-            BoundingBoxXYZ finalBbox = allSolids.First().GetBoundingBox();
+            // Combine all solids into one bounding box, in model coordinates (each solid's box is given in its own frame)
+            var firstBbox = allSolids.First().GetBoundingBox();
+            BoundingBoxXYZ finalBbox = new BoundingBoxXYZ { Min = firstBbox.Transform.OfPoint(firstBbox.Min), Max = firstBbox.Transform.OfPoint(firstBbox.Max) };
             foreach (var solid in allSolids.Skip(1))
             {
                 var bbox = solid.GetBoundingBox();
+                bbox = new BoundingBoxXYZ { Min = bbox.Transform.OfPoint(bbox.Min), Max = bbox.Transform.OfPoint(bbox.Max) };
                 finalBbox.Min = new XYZ(
                     Math.Min(finalBbox.Min.X, bbox.Min.X),
                     Math.Min(finalBbox.Min.Y, bbox.Min.Y),
@@ -226,7 +228,7 @@ namespace LUX.Utils
                 {
                     SimpleLogger.Warn("[GeometryUtils] GetTrueZBounds: No mesh vertices found, falling back to BoundingBox");
                     BoundingBoxXYZ bbox = solid.GetBoundingBox();
-                    return (bbox.Min.Z, bbox.Max.Z);
+                    return (bbox.Transform.OfPoint(bbox.Min).Z, bbox.Transform.OfPoint(bbox.Max).Z);
                 }
 
                 SimpleLogger.Debug($"[GeometryUtils] GetTrueZBounds: Analyzed {totalVertices} vertices - MinZ={minZ:F4} ft, MaxZ={maxZ:F4} ft");
@@ -236,7 +238,7 @@ namespace LUX.Utils
             {
                 SimpleLogger.Error($"[GeometryUtils] GetTrueZBounds failed: {ex.Message} - falling back to BoundingBox");
                 BoundingBoxXYZ bbox = solid.GetBoundingBox();
-                return (bbox.Min.Z, bbox.Max.Z);
+                return (bbox.Transform.OfPoint(bbox.Min).Z, bbox.Transform.OfPoint(bbox.Max).Z);
             }
         }
 

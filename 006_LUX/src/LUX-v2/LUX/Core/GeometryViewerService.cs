@@ -97,6 +97,7 @@ public class GeometryViewerService
         {
             var bbox = solid.GetBoundingBox();
             if (bbox == null) continue;
+            bbox = new BoundingBoxXYZ { Min = bbox.Transform.OfPoint(bbox.Min), Max = bbox.Transform.OfPoint(bbox.Max) }; // from the box's own frame to model coordinates
 
             if (combinedBbox == null)
             {
