@@ -22,6 +22,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
     }
 
+    public class AttributeDefinition : DBText
+    {
+        public bool Constant { get; set; }
+    }
+
     public class MText : Entity
     {
         public string Text { get; set; }

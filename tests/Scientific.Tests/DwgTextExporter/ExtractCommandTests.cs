@@ -105,6 +105,9 @@ public sealed class ExtractCommandTests
         BlockTableRecord tag = NewBlock(blocks, "TAG");
         tag.AppendEntity(new DBText { TextString = "LABEL", Position = new Point3d(1, 0, 0), Layer = "T" });
         tag.AppendEntity(new MText { Text = "MEMO", Location = new Point3d(0, 1, 0), Layer = "T" });
+        // Attribute definitions: a default value is not text of the drawing (its reference holds the value); a constant one is.
+        tag.AppendEntity(new AttributeDefinition { TextString = "DEFAULT", Position = new Point3d(0, 9, 0), Layer = "T" });
+        tag.AppendEntity(new AttributeDefinition { TextString = "FIXED", Position = new Point3d(2, 0, 0), Layer = "T", Constant = true });
         tag.AppendEntity(new BlockReference(new Point3d(0, 5, 0), inner.ObjectId) { Layer = "T" });
         var reference = new BlockReference(new Point3d(100, 0, 0), tag.ObjectId) { Layer = "R" };
         modelSpace.AppendEntity(reference);
@@ -119,6 +122,7 @@ public sealed class ExtractCommandTests
             new Row("A-1", "R", "Attribute", 1, 100, 9, 180),
             new Row("LABEL", "T", "BlockText", 1, 101, 0, 0),
             new Row("MEMO", "T", "BlockMText", 1, 100, 1, 0),
+            new Row("FIXED", "T", "BlockText", 1, 102, 0, 0),
             new Row("DEEP", "I", "BlockMText", 2, 100, 5, 0),
         }, Rows(Run(database)));
     }

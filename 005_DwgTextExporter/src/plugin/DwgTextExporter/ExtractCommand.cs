@@ -65,6 +65,8 @@ public sealed class ExtractCommand
             string layer = entity.Layer == "0" && !string.IsNullOrWhiteSpace(inheritedLayer) ? inheritedLayer : entity.Layer;
             switch (entity)
             {
+                case AttributeDefinition definition when !definition.Constant:
+                    break; // its value is exported from each reference's AttributeCollection
                 case DBText text:
                     AddText(text.TextString, layer, depth == 0 ? "Text" : "BlockText", depth, text.Position, text.Rotation, transform, output);
                     break;
