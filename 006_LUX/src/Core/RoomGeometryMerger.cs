@@ -55,9 +55,7 @@ namespace LUX.Core
                     return null;
                 }
 
-                // The solid's box is given in its own frame: keep it in model coordinates, as a room's box is
-                var mergedBox = cluster.MergedSolid.GetBoundingBox();
-                cluster.MergedBoundingBox = new BoundingBoxXYZ { Min = mergedBox.Transform.OfPoint(mergedBox.Min), Max = mergedBox.Transform.OfPoint(mergedBox.Max) };
+                cluster.MergedBoundingBox = GeometryUtils.GetModelBoundingBox(cluster.MergedSolid);
                 SimpleLogger.Debug($"[RoomGeometryMerger] Merged solid created with volume {cluster.MergedSolid.Volume:F2} ft³");
 
                 cluster.MergedPolygon = ExtractFloorPolygon(cluster.MergedSolid, primaryRoom);

@@ -92,8 +92,7 @@ public class RoomAnalyzer
             data.RoomSolid = roomSolid;
             
             // 2. Get BoundingBox
-            var solidBbox = roomSolid.GetBoundingBox(); // in its own frame: taken to model coordinates below
-            var bbox = overrideBoundingBox ?? room.get_BoundingBox(null) ?? new BoundingBoxXYZ { Min = solidBbox.Transform.OfPoint(solidBbox.Min), Max = solidBbox.Transform.OfPoint(solidBbox.Max) };
+            var bbox = overrideBoundingBox ?? room.get_BoundingBox(null) ?? GeometryUtils.GetModelBoundingBox(roomSolid);
             if (bbox == null)
             {
                  SimpleLogger.Error($"[RoomAnalyzer] AnalyzeRoom: Could not find BoundingBox for Room '{room.Name}' ({room.Id}). Analysis aborted.");

@@ -48,13 +48,11 @@ namespace LUX.Utils
             var allSolids = GetAllSolids(geomElem);
             if (!allSolids.Any()) return null;
             
-            // Combine all solids into one bounding box, in model coordinates (each solid's box is given in its own frame)
-            var firstBbox = allSolids.First().GetBoundingBox();
-            BoundingBoxXYZ finalBbox = new BoundingBoxXYZ { Min = firstBbox.Transform.OfPoint(firstBbox.Min), Max = firstBbox.Transform.OfPoint(firstBbox.Max) };
+            // Combine all solids into one bounding box, in model coordinates
+            BoundingBoxXYZ finalBbox = GetModelBoundingBox(allSolids.First())!;
             foreach (var solid in allSolids.Skip(1))
             {
-                var bbox = solid.GetBoundingBox();
-                bbox = new BoundingBoxXYZ { Min = bbox.Transform.OfPoint(bbox.Min), Max = bbox.Transform.OfPoint(bbox.Max) };
+                var bbox = GetModelBoundingBox(solid)!;
                 finalBbox.Min = new XYZ(
                     Math.Min(finalBbox.Min.X, bbox.Min.X),
                     Math.Min(finalBbox.Min.Y, bbox.Min.Y),
@@ -68,6 +66,16 @@ namespace LUX.Utils
             }
             
             return finalBbox;
+        }
+
+        /// <summary>
+        /// The solid's bounding box with Min and Max in model coordinates.
+        /// Solid.GetBoundingBox gives them in the box's own frame (its Transform).
+        /// </summary>
+        public static BoundingBoxXYZ? GetModelBoundingBox(Solid solid)
+        {
+            var bbox = solid.GetBoundingBox();
+            return bbox == null ? null : new BoundingBoxXYZ { Min = bbox.Transform.OfPoint(bbox.Min), Max = bbox.Transform.OfPoint(bbox.Max) };
         }
 
         private static List<Solid> GetAllSolids(IEnumerable<GeometryObject> geoObjects, Transform transform)
@@ -227,8 +235,8 @@ namespace LUX.Utils
                 if (totalVertices == 0)
                 {
                     SimpleLogger.Warn("[GeometryUtils] GetTrueZBounds: No mesh vertices found, falling back to BoundingBox");
-                    BoundingBoxXYZ bbox = solid.GetBoundingBox();
-                    return (bbox.Transform.OfPoint(bbox.Min).Z, bbox.Transform.OfPoint(bbox.Max).Z);
+                    BoundingBoxXYZ bbox = GetModelBoundingBox(solid)!;
+                    return (bbox.Min.Z, bbox.Max.Z);
                 }
 
                 SimpleLogger.Debug($"[GeometryUtils] GetTrueZBounds: Analyzed {totalVertices} vertices - MinZ={minZ:F4} ft, MaxZ={maxZ:F4} ft");
@@ -237,8 +245,8 @@ namespace LUX.Utils
             catch (Exception ex)
             {
                 SimpleLogger.Error($"[GeometryUtils] GetTrueZBounds failed: {ex.Message} - falling back to BoundingBox");
-                BoundingBoxXYZ bbox = solid.GetBoundingBox();
-                return (bbox.Transform.OfPoint(bbox.Min).Z, bbox.Transform.OfPoint(bbox.Max).Z);
+                BoundingBoxXYZ bbox = GetModelBoundingBox(solid)!;
+                return (bbox.Min.Z, bbox.Max.Z);
             }
         }
 

@@ -95,9 +95,8 @@ public class GeometryViewerService
 
         foreach (var solid in contextSolids)
         {
-            var bbox = solid.GetBoundingBox();
+            var bbox = GeometryUtils.GetModelBoundingBox(solid);
             if (bbox == null) continue;
-            bbox = new BoundingBoxXYZ { Min = bbox.Transform.OfPoint(bbox.Min), Max = bbox.Transform.OfPoint(bbox.Max) }; // from the box's own frame to model coordinates
 
             if (combinedBbox == null)
             {
