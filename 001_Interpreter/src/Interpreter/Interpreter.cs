@@ -55,8 +55,8 @@ namespace Interpreter
 			builtin.SetVariable("__revit_addon_dir__", dir);
 			builtin.SetVariable("__revit_version__", application.VersionNumber);
 
-			string welvitor = Path.Combine(dir, "welvitor");
-			string initpath = Path.Combine(welvitor, "init.py");
+			string scripts = Path.Combine(dir, "scripts");
+			string initpath = Path.Combine(scripts, "init.py");
 			string init = GetInitScript(initpath);
 			if (init == null)
 			{

@@ -69,7 +69,7 @@ public class InterpreterTests
     [Fact]
     public void MissingInitScript_Throws()
     {
-        // The Interpreter looks for welvitor/init.py beside its own DLL: load a copy of that DLL
+        // The Interpreter looks for scripts/init.py beside its own DLL: load a copy of that DLL
         // from a directory without it; its dependencies resolve from the default context.
         var dir = Directory.CreateTempSubdirectory("interpreter-").FullName;
         var context = new AssemblyLoadContext("no-init-script", isCollectible: true);
