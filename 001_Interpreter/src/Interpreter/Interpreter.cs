@@ -201,8 +201,7 @@ namespace Interpreter
 			{
 				using (StreamReader file = File.OpenText(path))
 				{
-					string source = file.ReadToEnd();
-					return source;
+					return file.ReadToEnd();
 				}
 			}
 
