@@ -86,7 +86,7 @@ internal static class Program
     {
         if (Process.GetProcessesByName("Revit").Any())
         {
-            throw new InvalidOperationException("Revit is currently running. Close Revit peldeza run the installer again.");
+            throw new InvalidOperationException("Revit is currently running. Close Revit and run the installer again.");
         }
     }
 
@@ -249,7 +249,7 @@ internal static class Program
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                throw new IOException($"{failureMessage}\nClose Revit peldeza check whether the file is locked or permission-protected.", ex);
+                throw new IOException($"{failureMessage}\nClose Revit and check whether the file is locked or permission-protected.", ex);
             }
         }
     }
