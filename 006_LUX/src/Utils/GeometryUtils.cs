@@ -12,7 +12,7 @@ namespace LUX.Utils
     /// </summary>
     public static class GeometryUtils
     {
-        #region Bounding Box Extraction (For Task C: Opening Detection)
+        #region Bounding Box Extraction
         
         /// <summary>
         /// Gets the true geometric bounding box for an element.
@@ -272,7 +272,7 @@ namespace LUX.Utils
 
         #endregion
 
-        #region Task B/C: Geometry Math
+        #region Geometry Math
 
         /// <summary>
         /// Calculates the 3D corner coordinates of a projected window/door.
