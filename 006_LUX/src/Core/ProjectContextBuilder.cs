@@ -92,7 +92,7 @@ namespace LUX.Core
             // Use the lowest floor elevation among ALL selected rooms as lowerBoundZ for the internal context filter.
             double lowestFloorElevation = selectedRooms.Min(r => r.Level.Elevation);
             SimpleLogger.Debug($"[ProjectContextBuilder] Internal context filter: using lowest floor elevation = {lowestFloorElevation:F4} ft");
-            var (internalBuildingContextSolids, internalContextMonitoringData) =
+            var (internalBuildingContextSolids, internalWallSolids) =
                 _contextAnalyzer.AnalyzeInternalContext(
                     masses, roofs, floors, externalWalls, contextGenericModels, lowestFloorElevation);
 
@@ -105,7 +105,7 @@ namespace LUX.Core
                 adjacencyMap,
                 externalBuildingContextSolids,
                 internalBuildingContextSolids,
-                internalContextMonitoringData,
+                internalWallSolids,
                 roofs.AsReadOnly(),
                 floors.AsReadOnly(),
                 externalWalls.AsReadOnly(),

@@ -212,13 +212,13 @@ namespace LUX.Core
                 }
 
                 // Step 2: Build filter to collect only walls with these WallTypes
-                var wallTypeFilter = new ParameterValueProvider(new ElementId(BuiltInParameter.ELEM_TYPE_PARAM));
+                var typeIdProvider = new ParameterValueProvider(new ElementId(BuiltInParameter.ELEM_TYPE_PARAM));
                 IList<ElementFilter> filterList = new List<ElementFilter>();
 
                 foreach (var wallTypeId in exteriorWallTypeIds)
                 {
                     FilterElementIdRule wallTypeElemIdRule = new FilterElementIdRule(
-                        wallTypeFilter,
+                        typeIdProvider,
                         new FilterNumericEquals(),
                         wallTypeId);
                     filterList.Add(new ElementParameterFilter(wallTypeElemIdRule));

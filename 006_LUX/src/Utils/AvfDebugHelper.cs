@@ -44,7 +44,7 @@ namespace LUX.Utils
         }
 
         /// <summary>
-        /// Visualizes a list of lines as point thickness sequences using AVF.
+        /// Visualizes a list of lines as point sequences using AVF.
         /// </summary>
         public static void VisualizeLines(View view, List<Line> lines, double value = 1.0)
         {
@@ -71,12 +71,12 @@ namespace LUX.Utils
         private static List<XYZ> ConvertLinesToPoints(List<Line> lines)
         {
             var points = new List<XYZ>();
-            double thicknessInterval = 0.05;
+            double sampleInterval = 0.05;
             
             foreach (var line in lines)
             {
                 double length = line.Length;
-                int segmentCount = Math.Max(2, (int)(length / thicknessInterval));
+                int segmentCount = Math.Max(2, (int)(length / sampleInterval));
                 
                 for (int j = 0; j <= segmentCount; j++)
                 {
