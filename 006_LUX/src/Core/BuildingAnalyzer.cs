@@ -148,7 +148,7 @@ public class BuildingAnalyzer
             {
                 try
                 {
-                    var boundarySegments = ((SpatialElement)room).GetBoundarySegments(boundaryOptions);
+                    var boundarySegments = room.GetBoundarySegments(boundaryOptions);
                     if (boundarySegments == null) continue;
 
                     foreach (var segmentGroup in boundarySegments)

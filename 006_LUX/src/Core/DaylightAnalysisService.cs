@@ -670,7 +670,7 @@ namespace LUX.Core
             SimpleLogger.Info($"[DaylightAnalysisService]   DF Range: {daylightResult.MinDF:F2} - {daylightResult.MaxDF:F2}");
             SimpleLogger.Info($"[DaylightAnalysisService]   Average DF: {daylightResult.AverageDF:F2}");
             SimpleLogger.Info($"[DaylightAnalysisService]   Compliant Area (DF >= 1): {daylightResult.CompliantArea_m2:F2} m²");
-            SimpleLogger.Info($"[DaylightAnalysisService]   Compliance: {daylightResult.CompliancePercentage:F1}% (Threshold: {50.0}%)");
+            SimpleLogger.Info($"[DaylightAnalysisService]   Compliance: {daylightResult.CompliancePercentage:F1}% (Threshold: {DaylightResult.ComplianceThreshold}%)");
             SimpleLogger.Info($"[DaylightAnalysisService]   >>> VERDICT: {(daylightResult.IsCompliant ? "COMPLIANT ✓" : "NOT COMPLIANT ✗")} <<<");
         }
 

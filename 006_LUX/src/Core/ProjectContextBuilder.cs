@@ -72,13 +72,13 @@ namespace LUX.Core
             
             if (selectedRooms.Count >= 5)
             {
-                SimpleLogger.Info($"[ProjectContextBuilder] Strategy A (Cache): {selectedRooms.Count} rooms >= threshold {5}. " +
+                SimpleLogger.Info($"[ProjectContextBuilder] Strategy A (Cache): {selectedRooms.Count} rooms >= threshold 5. " +
                     "Building global room elements cache...");
                 roomElementsCache = _collector.BuildRoomElementsCache(doc);
             }
             else
             {
-                SimpleLogger.Info($"[ProjectContextBuilder] Strategy B (Spatial Filter): {selectedRooms.Count} rooms < threshold {5}. " +
+                SimpleLogger.Info($"[ProjectContextBuilder] Strategy B (Spatial Filter): {selectedRooms.Count} rooms < threshold 5. " +
                     "Skipping global cache — spatial filter will be used per cluster.");
             }
 

@@ -220,7 +220,7 @@ public class RoomAnalyzer
             else
             {
                 // Fallback if Room has no location point
-                LUX.Utils.SimpleLogger.Warn(WarningCode.W1204_RoomNoLocationPoint, $"Room: {room.Id}");
+                SimpleLogger.Warn(WarningCode.W1204_RoomNoLocationPoint, $"Room: {room.Id}");
                 origin = new XYZ(
                     (roomBbox.Min.X + roomBbox.Max.X) / 2.0,
                     (roomBbox.Min.Y + roomBbox.Max.Y) / 2.0,
