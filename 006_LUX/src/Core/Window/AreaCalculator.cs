@@ -36,7 +36,7 @@ namespace LUX.Core.Window
             {
                 SimpleLogger.Warn(WarningCode.W2103_InvalidProfileLoop, "AreaCalculator: No flat loops created (geometry filtering failed).");
                 
-                // F1: Adım 5 performance iyileştirmesi
+                // Adım 5 performance iyileştirmesi
                 double fallbackRef;
                 bool fallbackFlag;
                 
@@ -93,14 +93,14 @@ namespace LUX.Core.Window
         }
 
         /// <summary>
-        /// F1-2: Determine dominant normal and alignment transform
+        /// Determine dominant normal and alignment transform
         /// </summary>
         private (XYZ dominantNormal, Transform alignmentTransform) DetermineOrientation(
             List<GlassCandidate> candidates,
             XYZ outwardVector,
             Transform globalToLocal)
         {
-            // STEP 1: DOMINANT NORMAL (F1-2 — Tüm enrichment sonrası)
+            // STEP 1: DOMINANT NORMAL (Tüm enrichment sonrası)
             var dominantNormal = GeometryUtils.GetDominantFaceNormal(
                 candidates.Where(c => c.TransformedSolid != null).Select(c => c.TransformedSolid));
 
@@ -120,7 +120,7 @@ namespace LUX.Core.Window
         }
 
         /// <summary>
-        /// F1: Create transformation to align dominant normal with Z-axis
+        /// Create transformation to align dominant normal with Z-axis
         /// </summary>
         private Transform CreateAlignmentTransform(XYZ normal)
         {
@@ -137,7 +137,7 @@ namespace LUX.Core.Window
         }
 
         /// <summary>
-        /// F2: Strip Z coordinate from curve loops for 2D projection
+        /// Strip Z coordinate from curve loops for 2D projection
         /// </summary>
         private List<CurveLoop> FlattenGlassFaces(
             List<GlassCandidate> candidates,
@@ -177,7 +177,7 @@ namespace LUX.Core.Window
             var flatCurves = new List<Curve>();
             foreach (Curve curve in loop)
             {
-                // Direct endpoint Z-strip (Faz 1 validated simple approach)
+                // Direct endpoint Z-strip (validated simple approach)
                 XYZ p1 = curve.GetEndPoint(0);
                 XYZ p2 = curve.GetEndPoint(1);
                 var flatP1 = new XYZ(p1.X, p1.Y, 0);
@@ -212,7 +212,7 @@ namespace LUX.Core.Window
         }
 
         /// <summary>
-        /// F3: Boolean union operations and solid creation
+        /// Boolean union operations and solid creation
         /// </summary>
         private (double netArea, Solid visualizationSolid, string logMessage) CalculateUnionArea(
             List<CurveLoop> flatLoops,
@@ -322,7 +322,7 @@ namespace LUX.Core.Window
         }
 
         /// <summary>
-        /// F4: Reference area correction algorithm
+        /// Reference area correction algorithm
         /// </summary>
         private double CalculateCorrectedReference(
             BoundingBoxXYZ totalLocalBox,
@@ -384,7 +384,7 @@ namespace LUX.Core.Window
         }
 
         /// <summary>
-        /// F4: Apply gap correction to dimension
+        /// Apply gap correction to dimension
         /// </summary>
         private void ApplyGapCorrection(ref double dimension, double gap, double maxGap, string side, ref bool correctionApplied)
         {

@@ -62,7 +62,7 @@ namespace LUX.Core.Window
                 double trueWidth = localMaxX - localMinX; // X is width
                 double trueHeight = localMaxZ - localMinZ; // Z is vertical height
                 
-                // 5. Safe Minimum Threshold Check (Non-destructive filter against hardware/tags) — F3 bypasses this
+                // 5. Safe Minimum Threshold Check (Non-destructive filter against hardware/tags)
                 if (applyMinDimensionCheck)
                 {
                     var minThreshold = UnitUtils.ConvertToInternalUnits(200, UnitTypeId.Millimeters);

@@ -421,7 +421,7 @@ public class WallScanner
         return t / t2;
     }
 
-    // ─────────────────────────────── ER-9 ──────────────────────────────────────────────
+    // ────────────────────────────────────────────────────────────────────────────────────
     // Result pattern. Factory methods + pattern-match on Success.
     public class WallDepthResult
     {

@@ -50,7 +50,7 @@ public static class WindowFilter
                 return Reject(fi.Id, $"Dimensions smaller than minimum threshold ({200.0}mm).");
         }
 
-        // ERR-76: reject early when the window's host wall is not EXTERIOR, so no
+        // Reject early when the window's host wall is not EXTERIOR, so no
         // ray-cast runs against a wall that cannot be a daylight opening.
         if (fi.Host is Autodesk.Revit.DB.Wall hostWall &&
             hostWall.WallType.Function != WallFunction.Exterior)
