@@ -48,7 +48,7 @@ public static class OpeningVisualizationHelper
         }
 
         Transform toWorld = fi.GetTotalTransform();
-        List<XYZ> localCorners = new List<XYZ>
+        List<XYZ> worldCorners = new List<XYZ>
         {
             new XYZ(box.Min.X, box.Min.Y, box.Min.Z),
             new XYZ(box.Max.X, box.Min.Y, box.Min.Z),
@@ -60,8 +60,8 @@ public static class OpeningVisualizationHelper
             new XYZ(box.Min.X, box.Max.Y, box.Max.Z)
         }.Select(c => toWorld.OfPoint(c)).ToList();
 
-        AvfDebugHelper.VisualizePoints(view3d, localCorners, 5.0);
-        SimpleLogger.Debug($"[OpeningVisualizationHelper] Visualized {localCorners.Count} TightBox corners for opening {fi.Id}.");
+        AvfDebugHelper.VisualizePoints(view3d, worldCorners, 5.0);
+        SimpleLogger.Debug($"[OpeningVisualizationHelper] Visualized {worldCorners.Count} TightBox corners for opening {fi.Id}.");
     }
     private static void VisualizeProjectedPoints(View3D view3d, IOpeningInstanceData openingData)
     {
@@ -92,7 +92,7 @@ public static class OpeningVisualizationHelper
         Transform toWorld = fi.GetTotalTransform();
         XYZ localOutward = toWorld.Inverse.OfVector(openingData.OutwardVector).Normalize();
         
-        var localLines = new List<Line>();
+        var worldLines = new List<Line>();
 
         // Compare in LOCAL space to use cached solids without transformations
         foreach (Face face in typeData.LocalVisualizationSolid.Faces)
@@ -105,24 +105,24 @@ public static class OpeningVisualizationHelper
                     {
                         if (curve.CreateTransformed(toWorld) is Line line)
                         {
-                            localLines.Add(line);
+                            worldLines.Add(line);
                         }
                         else
                         {
                             // Approximate non-linear edges by their end points
                             var start = toWorld.OfPoint(curve.GetEndPoint(0));
                             var end = toWorld.OfPoint(curve.GetEndPoint(1));
-                            localLines.Add(Line.CreateBound(start, end));
+                            worldLines.Add(Line.CreateBound(start, end));
                         }
                     }
                 }
             }
         }
 
-        if (localLines.Any())
+        if (worldLines.Any())
         {
-            AvfDebugHelper.VisualizeLines(view3d, localLines, 15.0); // Thicker for visibility
-            SimpleLogger.Debug($"[OpeningVisualizationHelper] Visualized {localLines.Count} glass area edges for opening {fi.Id}.");
+            AvfDebugHelper.VisualizeLines(view3d, worldLines, 15.0); // Thicker for visibility
+            SimpleLogger.Debug($"[OpeningVisualizationHelper] Visualized {worldLines.Count} glass area edges for opening {fi.Id}.");
         }
         else
         {

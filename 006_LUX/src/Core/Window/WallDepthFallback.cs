@@ -32,13 +32,13 @@ public static class WallDepthFallback
 
         // Level 1 (preferred): Derive distances from host wall reference line planes
         if (openingCenter != null && outwardVector != null &&
-            WallScanner.TryGetFaceDistances(wall, openingCenter, outwardVector, out double dIn, out double dOut))
+            WallScanner.TryGetFaceDistances(wall, openingCenter, outwardVector, out double dExt, out double dInt))
         {
-            double gap = dIn - dOut;
-            if (dIn > dOut && gap > 0.001 && gap <= 2.0)
+            double gap = dExt - dInt;
+            if (dExt > dInt && gap > 0.001 && gap <= 2.0)
             {
-                double distanceOut = dIn;
-                double distanceIn = -dOut;
+                double distanceOut = dExt;
+                double distanceIn = -dInt;
 
                 SimpleLogger.Debug($"[WallDepthFallback] Face distances from opening center: out={distanceOut:F4} ft ({GeometryUtils.FeetToMeters(distanceOut) * 100:F1} cm), " +
                                   $"in={distanceIn:F4} ft ({GeometryUtils.FeetToMeters(distanceIn) * 100:F1} cm).");
