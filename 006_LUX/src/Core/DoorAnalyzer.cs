@@ -286,7 +286,7 @@ public class DoorAnalyzer
         var wallResult  = wallScanner.GetWallDepth(
             doorData.CenterPoint,
             doorData.OutwardVector,
-            doorInstance.Host as global::Autodesk.Revit.DB.Wall,
+            doorInstance.Host as Wall,
             view3d);
 
         var scanStatus = WallDepthScanStatus.Verified;

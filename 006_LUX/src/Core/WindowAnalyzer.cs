@@ -39,8 +39,7 @@ namespace LUX.Core
 
                 if (!GeometryUtils.IsCategory(window, BuiltInCategory.OST_Windows))
                 {
-                    WarningCode warnCode = WarningCode.W2104_UnsupportedElementType;
-                    SimpleLogger.Warn(warnCode, $"Element {window.Id} is not a Window (skipped).");
+                    SimpleLogger.Warn(WarningCode.W2104_UnsupportedElementType, $"Element {window.Id} is not a Window (skipped).");
                     windowData.AnalysisConfidence = AnalysisConfidenceLevel.NotApplicable;
                     return windowData;
                 }
@@ -73,8 +72,7 @@ namespace LUX.Core
 
                     if (typeData == null)
                     {
-                        WarningCode geoFail = WarningCode.W2002_InvalidGeometryScan;
-                        SimpleLogger.Warn(geoFail, $"Window {window.Id}: Type analysis failed.");
+                        SimpleLogger.Warn(WarningCode.W2002_InvalidGeometryScan, $"Window {window.Id}: Type analysis failed.");
                         windowData.AnalysisConfidence = AnalysisConfidenceLevel.Failed;
                         return windowData;
                     }

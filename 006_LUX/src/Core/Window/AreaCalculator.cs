@@ -357,7 +357,7 @@ namespace LUX.Core.Window
 
             SimpleLogger.Info($"[AreaCalculator] Original TightBox: Width={currentWidth:F4} ft, Height={currentHeight:F4} ft, Area={originalArea:F4} sq ft");
             SimpleLogger.Info($"[AreaCalculator] Gaps: Left={gapLeft:F4} ft, Right={gapRight:F4} ft, Bottom={gapBottom:F4} ft, Top={gapTop:F4} ft");
-            SimpleLogger.Info($"[AreaCalculator] Max allowed frame gap: {maxFrameGapFeet:F4} ft ({150} mm)");
+            SimpleLogger.Info($"[AreaCalculator] Max allowed frame gap: {maxFrameGapFeet:F4} ft (150 mm)");
 
             var correctedWidth = currentWidth;
             var correctedHeight = currentHeight;

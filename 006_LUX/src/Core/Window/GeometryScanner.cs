@@ -69,7 +69,7 @@ namespace LUX.Core.Window
                     if (trueWidth < minThreshold)
                     {
                         SimpleLogger.Warn(WarningCode.W2002_InvalidGeometryScan, $"Element ID: {fi.Id}: TrueWidth ({trueWidth * 304.8:F1} mm) below minimum " +
-                                       $"threshold ({200} mm). Rejected.");
+                                       "threshold (200 mm). Rejected.");
                         return OpeningGeometryData.Invalid();
                     }
                 }

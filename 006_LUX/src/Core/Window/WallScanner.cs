@@ -153,7 +153,7 @@ public class WallScanner
         // ── Failure: Both directions failed ──────────────────────────────────────────
         SimpleLogger.Debug("[WallScanner] Both lateral probes failed. Caller should apply host-wall fallback.");
 
-        return WallScanner.WallDepthResult.Failed();
+        return WallDepthResult.Failed();
     }
 
     // ═══════════════════════════════════════════════════════════════════════════════════
@@ -222,16 +222,14 @@ public class WallScanner
         SimpleLogger.Debug($"[WallScanner] Lateral probe hit host wall at {hit.Proximity:F4} ft.");
 
         // Anchor = hit point + ~5mm past the hit surface, inside the wall mass.
-        var anchor = probeStart + (probeDir * (hit.Proximity + 0.016));
-
-        return anchor;
+        return probeStart + (probeDir * (hit.Proximity + 0.016));
     }
 
     /// <summary>
     /// PHASE 1 HELPER — From a confirmed inside-wall anchor, fire orthogonal rays
     /// in both outward and inward directions and collect depth + reference points.
     /// </summary>
-    private static WallScanner.WallDepthResult MeasureDepthFromAnchor(
+    private static WallDepthResult MeasureDepthFromAnchor(
         ReferenceIntersector             intersector,
         XYZ                              anchorPoint,
         XYZ                              outwardVector,
@@ -248,21 +246,21 @@ public class WallScanner
             if (outwardHit == null && inwardHit == null)
             {
                 SimpleLogger.Debug("[WallScanner] No hits on either side (outward + inward).");
-                return WallScanner.WallDepthResult.Failed();
+                return WallDepthResult.Failed();
             }
 
             if (outwardHit == null)
             {
                 // A wall with no detectable outer face is not a valid glazing wall.
                 SimpleLogger.Debug($"[WallScanner] No outward hit. Inward hit at {inwardHit!.Proximity:F4} ft.");
-                return WallScanner.WallDepthResult.Failed();
+                return WallDepthResult.Failed();
             }
 
             if (inwardHit == null)
             {
                 // A wall with no detectable interior face cannot provide a room point.
                 SimpleLogger.Debug($"[WallScanner] No inward hit. Outward hit at {outwardHit!.Proximity:F4} ft.");
-                return WallScanner.WallDepthResult.Failed();
+                return WallDepthResult.Failed();
             }
 
             var exteriorRef = outwardHit.GetReference();
@@ -271,10 +269,10 @@ public class WallScanner
             if (exteriorRef == null || interiorRef == null)
             {
                 SimpleLogger.Debug("[WallScanner] GetReference() returned null. Aborting.");
-                return WallScanner.WallDepthResult.Failed();
+                return WallDepthResult.Failed();
             }
 
-            return new WallScanner.WallDepthResult
+            return new WallDepthResult
             {
                 DistanceOut = outwardHit.Proximity,
                 DistanceIn  = inwardHit.Proximity,
@@ -287,13 +285,13 @@ public class WallScanner
         catch (Autodesk.Revit.Exceptions.InvalidOperationException ex)
         {
             SimpleLogger.Error("[WallScanner] Revit raycast failed: " + ex.Message);
-            return WallScanner.WallDepthResult.Failed();
+            return WallDepthResult.Failed();
         }
         catch (Exception ex)
         {
             SimpleLogger.Error("[WallScanner] Unexpected error: " + ex.Message);
             SimpleLogger.Debug("[WallScanner] Stack trace: " + ex.StackTrace);
-            return WallScanner.WallDepthResult.Failed();
+            return WallDepthResult.Failed();
         }
     }
 

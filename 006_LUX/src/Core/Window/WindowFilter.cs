@@ -47,7 +47,7 @@ public static class WindowFilter
                 UnitTypeId.Millimeters);
 
             if (planeEdgeFt < minDimFt || heightFt < minDimFt)
-                return Reject(fi.Id, $"Dimensions smaller than minimum threshold ({200.0}mm).");
+                return Reject(fi.Id, "Dimensions smaller than minimum threshold (200mm).");
         }
 
         // Reject early when the window's host wall is not EXTERIOR, so no
