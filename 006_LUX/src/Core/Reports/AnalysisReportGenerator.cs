@@ -235,10 +235,10 @@ public static class AnalysisReportGenerator
             row.ConstantItem(175).AlignMiddle().Column(c =>
             {
                 c.Item().AlignRight().Element(x => ComplianceBadge(x, compliant));
-                var terrainLine = isAvgDf
+                var complianceLine = isAvgDf
                     ? $"avg DF {dl.AverageDF:F2}% (≥ 2.0% required)"
                     : $"{dl.CompliancePercentage:F1}% of area ≥ DF 1.0 (≥ 50% required)";
-                c.Item().PaddingTop(3).AlignRight().Text(terrainLine).FontSize(FontMutedSmall).FontColor(MutedColor);
+                c.Item().PaddingTop(3).AlignRight().Text(complianceLine).FontSize(FontMutedSmall).FontColor(MutedColor);
             });
         });
 
