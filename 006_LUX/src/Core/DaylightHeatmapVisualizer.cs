@@ -358,8 +358,8 @@ namespace LUX.Core
                 foreach (var pixel in result.ValidPixels)
                 {
                     // Pixel X,Y are in meters. Revit internal units are feet.
-                    double xFt = pixel.X_m / 0.3048;
-                    double yFt = pixel.Y_m / 0.3048;
+                    double xFt = pixel.X_m / Constants.FEET_TO_METERS;
+                    double yFt = pixel.Y_m / Constants.FEET_TO_METERS;
 
                     // Point at the proxy floor's height (its top face sits just above releaseElevation)
                     XYZ targetPoint = new XYZ(xFt, yFt, releaseElevation);

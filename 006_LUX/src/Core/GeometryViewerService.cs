@@ -43,7 +43,7 @@ public class GeometryViewerService
         }
 
         // 2. Calculate cut plane height (floor level + margin)
-        var floorLevel_m = (room.FloorElevation * 0.3048);
+        var floorLevel_m = (room.FloorElevation * Constants.FEET_TO_METERS);
         var cutPlaneHeight = floorLevel_m - groundLevelZ_m + 2.0;
 
         // 3. Calculate max height for camera setup
@@ -70,7 +70,7 @@ public class GeometryViewerService
             {
                 Name = room.RoomName,
                 Number = room.RoomNumber,
-                HeightOverTerrain = room.HeightFloorOverTerrain * 0.3048,
+                HeightOverTerrain = room.HeightFloorOverTerrain * Constants.FEET_TO_METERS,
                 ClusterRoomNumbers = room.ClusterRoomNumbers
             },
             Windows = windowPayloads,
@@ -123,7 +123,7 @@ public class GeometryViewerService
         }
 
         var maxZ_ft = combinedBbox.Max.Z;
-        var maxZ_m = maxZ_ft * 0.3048;
+        var maxZ_m = maxZ_ft * Constants.FEET_TO_METERS;
 
         return maxZ_m - groundLevelZ_m;
     }
@@ -148,8 +148,8 @@ public class GeometryViewerService
             // We use GlobalSillZ (the actual physical height of the opening in the building)
             // minus the ground level.
             // This ensures that a window at 5.0m global sill height appears 5.0m above the terrain.
-            var windowBottom_m = hostWin.GlobalSillZ * 0.3048 - groundLevelZ_m;
-            var windowTop_m = windowBottom_m + hostWin.WindowHeight * 0.3048;
+            var windowBottom_m = hostWin.GlobalSillZ * Constants.FEET_TO_METERS - groundLevelZ_m;
+            var windowTop_m = windowBottom_m + hostWin.WindowHeight * Constants.FEET_TO_METERS;
 
             var windowPayload = new WindowPayload
             {
@@ -157,9 +157,9 @@ public class GeometryViewerService
                 // Use absolute Z for the line segment endpoints
                 P1 = new[] { p1_2d[0], p1_2d[1], windowBottom_m },
                 P2 = new[] { p2_2d[0], p2_2d[1], windowTop_m },
-                Width = hostWin.TrueWidth * 0.3048,
-                Height = hostWin.WindowHeight * 0.3048,
-                SillHeight = hostWin.SillHeight * 0.3048, // Interior floor level
+                Width = hostWin.TrueWidth * Constants.FEET_TO_METERS,
+                Height = hostWin.WindowHeight * Constants.FEET_TO_METERS,
+                SillHeight = hostWin.SillHeight * Constants.FEET_TO_METERS, // Interior floor level
                 Normal = hostWin.OutwardVector != null
                     ? new[] { hostWin.OutwardVector.X, hostWin.OutwardVector.Y, hostWin.OutwardVector.Z }
                     : new[] { 1.0, 0.0, 0.0 },
@@ -210,17 +210,17 @@ public class GeometryViewerService
             var p2_2d = GeometryUtils.ConvertRevitPointToApi(hostDoor.SillExtendedCorner2, 0);
 
             // Calculate heights relative to absolute Z=0
-            var doorBottom_m = hostDoor.GlobalSillZ * 0.3048 - groundLevelZ_m;
-            var doorTop_m = doorBottom_m + hostDoor.DoorHeight * 0.3048;
+            var doorBottom_m = hostDoor.GlobalSillZ * Constants.FEET_TO_METERS - groundLevelZ_m;
+            var doorTop_m = doorBottom_m + hostDoor.DoorHeight * Constants.FEET_TO_METERS;
 
             var doorPayload = new DoorPayload
             {
                 Id = hostDoor.DoorId.ToString(),
                 P1 = new[] { p1_2d[0], p1_2d[1], doorBottom_m },
                 P2 = new[] { p2_2d[0], p2_2d[1], doorTop_m },
-                Width = hostDoor.TrueWidth * 0.3048,
-                Height = hostDoor.DoorHeight * 0.3048,
-                SillHeight = hostDoor.SillHeight * 0.3048,
+                Width = hostDoor.TrueWidth * Constants.FEET_TO_METERS,
+                Height = hostDoor.DoorHeight * Constants.FEET_TO_METERS,
+                SillHeight = hostDoor.SillHeight * Constants.FEET_TO_METERS,
                 Normal = hostDoor.OutwardVector != null
                     ? new[] { hostDoor.OutwardVector.X, hostDoor.OutwardVector.Y, hostDoor.OutwardVector.Z }
                     : new[] { 1.0, 0.0, 0.0 },
@@ -263,10 +263,10 @@ public class GeometryViewerService
 
         if (room.RoomPolygon != null)
         {
-            var floorZ = room.FloorElevation * 0.3048 - groundLevelZ_m;
+            var floorZ = room.FloorElevation * Constants.FEET_TO_METERS - groundLevelZ_m;
             foreach (var pt in room.RoomPolygon)
             {
-                polygon.Add(new[] { pt[0] * 0.3048, pt[1] * 0.3048, floorZ });
+                polygon.Add(new[] { pt[0] * Constants.FEET_TO_METERS, pt[1] * Constants.FEET_TO_METERS, floorZ });
             }
         }
 
@@ -296,7 +296,7 @@ public class GeometryViewerService
                     {
                         var p = curve.GetEndPoint(0);
                         var pt = transform.OfPoint(p);
-                        return new[] { pt.X * 0.3048, pt.Y * 0.3048, (pt.Z * 0.3048) - groundLevelZ_m };
+                        return new[] { pt.X * Constants.FEET_TO_METERS, pt.Y * Constants.FEET_TO_METERS, (pt.Z * Constants.FEET_TO_METERS) - groundLevelZ_m };
                     }).ToList()
                 ).ToList();
             }
@@ -322,13 +322,13 @@ public class GeometryViewerService
         // Outer corners
         foreach (var p in outerPoints.Take(4))
         {
-            corners.Add(new[] { p.X * 0.3048, p.Y * 0.3048, (p.Z * 0.3048) - groundLevelZ_m });
+            corners.Add(new[] { p.X * Constants.FEET_TO_METERS, p.Y * Constants.FEET_TO_METERS, (p.Z * Constants.FEET_TO_METERS) - groundLevelZ_m });
         }
 
         // Inner corners
         foreach (var p in innerPoints.Take(4))
         {
-            corners.Add(new[] { p.X * 0.3048, p.Y * 0.3048, (p.Z * 0.3048) - groundLevelZ_m });
+            corners.Add(new[] { p.X * Constants.FEET_TO_METERS, p.Y * Constants.FEET_TO_METERS, (p.Z * Constants.FEET_TO_METERS) - groundLevelZ_m });
         }
 
         return corners;
@@ -339,7 +339,7 @@ public class GeometryViewerService
     /// </summary>
     internal GeometryPayload BuildFootprintOnlyPayload(RoomData room)
     {
-        var footprintZ_m = (room.GroundLevelElevation * 0.3048);
+        var footprintZ_m = (room.GroundLevelElevation * Constants.FEET_TO_METERS);
         return BuildGeometryPayload(room, new List<WindowData>(), new List<DoorData>(), new List<Solid>(), new List<double[]>(), footprintZ_m);
     }
 

@@ -53,10 +53,10 @@ namespace LUX.Core
             double maxPolygonX_ft = room.RoomPolygon.Max(p => p[0]);
             double minPolygonY_ft = room.RoomPolygon.Min(p => p[1]);
             double maxPolygonY_ft = room.RoomPolygon.Max(p => p[1]);
-            double polygonOriginX_m = minPolygonX_ft * 0.3048;
-            double polygonOriginY_m = minPolygonY_ft * 0.3048;
-            double polygonMaxX_m = maxPolygonX_ft * 0.3048;
-            double yFlipBase_m = maxPolygonY_ft * 0.3048;
+            double polygonOriginX_m = minPolygonX_ft * Constants.FEET_TO_METERS;
+            double polygonOriginY_m = minPolygonY_ft * Constants.FEET_TO_METERS;
+            double polygonMaxX_m = maxPolygonX_ft * Constants.FEET_TO_METERS;
+            double yFlipBase_m = maxPolygonY_ft * Constants.FEET_TO_METERS;
 
             SimpleLogger.Debug($"[SimulationResultProcessor] Polygon AABB (meters): ({polygonOriginX_m:F2}, {polygonOriginY_m:F2}) to ({polygonMaxX_m:F2}, {yFlipBase_m:F2})");
 
