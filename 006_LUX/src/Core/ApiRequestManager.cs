@@ -396,7 +396,7 @@ namespace LUX.Core
             double[] apiCorner2 = GeometryUtils.ConvertRevitPointToApi(window.SillExtendedCorner2);
             double sillZ_m = window.GlobalSillZ * Constants.FEET_TO_METERS;
 
-            var apiWindowPayload = new ApiWindowRun
+            return new ApiWindowRun
             {
                 X1 = Math.Round(apiCorner1[0], 3),
                 X2 = Math.Round(apiCorner2[0], 3),
@@ -408,8 +408,6 @@ namespace LUX.Core
                 Horizon = window.HorizonAngles,
                 Zenith = window.ZenithAngles
             };
-
-            return apiWindowPayload;
         }
 
         /// <summary>
@@ -422,7 +420,7 @@ namespace LUX.Core
             double[] apiCorner2 = GeometryUtils.ConvertRevitPointToApi(door.SillExtendedCorner2);
             double sillZ_m = door.GlobalSillZ * Constants.FEET_TO_METERS;
 
-            var apiDoorPayload = new ApiWindowRun
+            return new ApiWindowRun
             {
                 X1 = Math.Round(apiCorner1[0], 3),
                 X2 = Math.Round(apiCorner2[0], 3),
@@ -434,8 +432,6 @@ namespace LUX.Core
                 Horizon = door.HorizonAngles,
                 Zenith = door.ZenithAngles
             };
-
-            return apiDoorPayload;
         }
 
         /// <summary>

@@ -351,7 +351,7 @@ namespace LUX.Core
                 List<ValueAtPoint> values = new List<ValueAtPoint>();
 
                 // Floor elevation + desk height (2.5 ft) + small offset (0.125 ft)
-                double releaseElevation = room.FloorElevation + 2.625;
+                double deskElevation = room.FloorElevation + 2.625;
                 int successCount = 0;
                 int failCount = 0;
 
@@ -361,8 +361,8 @@ namespace LUX.Core
                     double xFt = pixel.X_m / Constants.FEET_TO_METERS;
                     double yFt = pixel.Y_m / Constants.FEET_TO_METERS;
 
-                    // Point at the proxy floor's height (its top face sits just above releaseElevation)
-                    XYZ targetPoint = new XYZ(xFt, yFt, releaseElevation);
+                    // Point at the proxy floor's height (its top face sits just above deskElevation)
+                    XYZ targetPoint = new XYZ(xFt, yFt, deskElevation);
 
                     // Project point onto the face
                     IntersectionResult projection = topFace.Project(targetPoint);

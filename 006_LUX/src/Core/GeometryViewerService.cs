@@ -59,7 +59,7 @@ public class GeometryViewerService
         var floorPolygon = BuildFloorPolygon(room, groundLevelZ_m);
 
         // 7. Create the GeometryPayload
-        var payload = new GeometryPayload
+        return new GeometryPayload
         {
             Mesh = allVertices,
             ElementId = "Analysis Context",
@@ -77,8 +77,6 @@ public class GeometryViewerService
             Doors = doorPayloads,
             FloorPolygon = floorPolygon
         };
-
-        return payload;
     }
 
     /// <summary>
