@@ -29,7 +29,8 @@ namespace LUX.Core.Window
             var (dominantNormal, alignmentTransform) = DetermineOrientation(candidates, outwardVector, globalToLocal);
 
             // === STEP 2: FLATTEN GEOMETRY ===
-            var flatLoops = FlattenGlassFaces(candidates, dominantNormal, alignmentTransform);
+            var faceLoops = FlattenGlassFaces(candidates, dominantNormal, alignmentTransform);
+            var flatLoops = faceLoops.SelectMany(loops => loops).ToList();
             SimpleLogger.Info($"[AreaCalculator] Created {flatLoops.Count} flat loops.");
 
             if (!flatLoops.Any())
@@ -63,7 +64,7 @@ namespace LUX.Core.Window
             var visualizationLoops = flatLoops.Select(loop => CurveLoop.CreateViaTransform(loop, backToLocal)).ToList();
 
             // === STEP 4: SOLID EXTRUSION & UNION ===
-            var unionResult = CalculateUnionArea(flatLoops, backToLocal);
+            var unionResult = CalculateUnionArea(faceLoops, backToLocal);
 
             // === STEP 5: REFERENCE AREA CALCULATION ===
             double correctedRefArea;
@@ -137,14 +138,14 @@ namespace LUX.Core.Window
         }
 
         /// <summary>
-        /// Strip Z coordinate from curve loops for 2D projection
+        /// Strip Z coordinate from curve loops for 2D projection, one list per face (its inner loops are holes)
         /// </summary>
-        private List<CurveLoop> FlattenGlassFaces(
+        private List<List<CurveLoop>> FlattenGlassFaces(
             List<GlassCandidate> candidates,
             XYZ dominantNormal,
             Transform alignToLab)
         {
-            var flatLoops = new List<CurveLoop>();
+            var faceLoops = new List<List<CurveLoop>>();
 
             foreach (var candidate in candidates.Where(c => c.TransformedSolid != null))
             {
@@ -152,15 +153,17 @@ namespace LUX.Core.Window
 
                 foreach (var face in facesFacingFront)
                 {
+                    var flatLoops = new List<CurveLoop>();
                     foreach (var loop in face.GetEdgesAsCurveLoops())
                     {
                         var alignedLoop = CurveLoop.CreateViaTransform(loop, alignToLab);
                         flatLoops.Add(FlattenLoop(alignedLoop));
                     }
+                    faceLoops.Add(flatLoops);
                 }
             }
 
-            return flatLoops;
+            return faceLoops;
         }
 
         private List<PlanarFace> GetFacesFacing(Solid solid, XYZ direction)
@@ -215,12 +218,12 @@ namespace LUX.Core.Window
         /// Boolean union operations and solid creation
         /// </summary>
         private (double netArea, Solid visualizationSolid, string logMessage) CalculateUnionArea(
-            List<CurveLoop> flatLoops,
+            List<List<CurveLoop>> faceLoops,
             Transform backToLocal)
         {
             try
             {
-                var thinSolids = CreateThinSolids(flatLoops);
+                var thinSolids = CreateThinSolids(faceLoops);
                 
                 if (thinSolids.Count == 0)
                 {
@@ -244,16 +247,16 @@ namespace LUX.Core.Window
             }
         }
 
-        private List<Solid> CreateThinSolids(List<CurveLoop> flatLoops)
+        private List<Solid> CreateThinSolids(List<List<CurveLoop>> faceLoops)
         {
             var thinSolids = new List<Solid>();
             
-            foreach (var loop in flatLoops)
+            foreach (var loops in faceLoops)
             {
                 try
                 {
                     var solids = GeometryCreationUtilities.CreateExtrusionGeometry(
-                        new List<CurveLoop> { loop },
+                        loops,
                         XYZ.BasisZ,
                         0.003048); // ~0.9mm thin extrusion
 
@@ -262,11 +265,11 @@ namespace LUX.Core.Window
                 }
                 catch (System.Exception ex)
                 {
-                    SimpleLogger.Warn(WarningCode.W2004_GeometryUnionFailed, $"AreaCalculator: Failed to create solid from loop: {ex.Message}");
+                    SimpleLogger.Warn(WarningCode.W2004_GeometryUnionFailed, $"AreaCalculator: Failed to create solid from face loops: {ex.Message}");
                 }
             }
 
-            SimpleLogger.Info($"[AreaCalculator] Created {thinSolids.Count} thin solids from {flatLoops.Count} loops.");
+            SimpleLogger.Info($"[AreaCalculator] Created {thinSolids.Count} thin solids from {faceLoops.Count} faces.");
             return thinSolids;
         }
 
