@@ -99,6 +99,19 @@ public class AuthServiceTests
     }
 
     [Fact]
+    public async Task SignOutDuringRefresh_StaysSignedOut()
+    {
+        var auth = NewService(new TokenEndpoint { ExchangeExpiresIn = 0 });
+        await auth.SignInAsync(CancellationToken.None);
+
+        var refresh = auth.GetAccessTokenAsync(CancellationToken.None);
+        auth.SignOut();
+
+        await Assert.ThrowsAsync<AuthenticationRequiredException>(() => refresh);
+        Assert.False(auth.IsSignedIn);
+    }
+
+    [Fact]
     public async Task NoSession_ThrowsAuthenticationRequired()
     {
         var auth = NewService(new TokenEndpoint());

@@ -157,7 +157,11 @@ namespace LUX.Core.Auth
 
             // Auth0 only returns a new refresh token when rotation is on; keep the old one otherwise.
             var session = refreshed with { RefreshToken = refreshed.RefreshToken ?? tokens.RefreshToken };
-            _tokens = session;
+            // A sign-out or a new sign-in while the refresh was awaited wins over it.
+            if (Interlocked.CompareExchange(ref _tokens, session, tokens) != tokens)
+            {
+                return _tokens?.AccessToken ?? throw new AuthenticationRequiredException();
+            }
             return session.AccessToken;
         }
     }
