@@ -94,13 +94,10 @@ public class DoorAnalyzer
                 var result = ComputeAndCacheDoorTypeData(doorInstance, context);
                 if (!result.IsSuccess)
                 {
-                    // Surface a specific rejection reason for NoGlass so the UI
-                    // can distinguish a structural issue from a generic analysis failure.
-                    if (result.Status == DoorTypeComputeStatus.NoGlass)
-                    {
-                        doorData.IsValidCandidate   = false;
-                        doorData.FilterRejectReason = result.RejectReason;
-                    }
+                    // Surface the specific rejection reason (no glass, failed scan) so the UI
+                    // can tell them apart, as later doors of this type get it from the cache.
+                    doorData.IsValidCandidate   = false;
+                    doorData.FilterRejectReason = result.RejectReason;
                     doorData.AnalysisConfidence = AnalysisConfidenceLevel.Failed;
                     return doorData;
                 }

@@ -1,7 +1,9 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
+using LUX.Core;
 using LUX.Core.Door;
 using LUX.Core.Window;
+using LUX.Models;
 using Xunit;
 
 namespace Scientific.Tests.Lux;
@@ -85,5 +87,22 @@ public class OpeningFilterTests
 
         Assert.Contains("no host", DoorFilter.IsValidCandidate(unhosted).RejectReason);
         Assert.Contains("Host is not a Wall (Floors)", DoorFilter.IsValidCandidate(onFloor).RejectReason);
+    }
+
+    [Fact]
+    public void DoorsOfATypeWhoseGeometryScanFailsAreRejectedAlike()
+    {
+        var symbol = Doc.AddElement(new FamilySymbol { FamilyName = "Door", Family = new Family() });
+        var context = new ProjectAnalysisContext(null, null!, null!, null!, null!, null!, null!, null!, null!, null!);
+        var analyzer = new DoorAnalyzer();
+
+        var doors = Enumerable.Range(0, 2).Select(_ =>
+        {
+            var door = Opening(BuiltInCategory.OST_Doors, 900, 2100);
+            door.Symbol = symbol;
+            return analyzer.AnalyzeDoor(door, null!, new List<Room>(), context);
+        }).ToList();
+
+        Assert.All(doors, door => Assert.Equal((false, "Geometry scan failed."), (door.IsValidCandidate, door.FilterRejectReason)));
     }
 }
