@@ -63,6 +63,7 @@ namespace LUX.Models
         ///   "1 of 3 analyzed rooms comply"
         ///   "No rooms comply"
         ///   "Room could not be analyzed — no openings found"
+        ///   "No rooms could be analyzed"
         ///   "Analysis could not be started"
         /// </summary>
         public string GetMainInstruction()
@@ -76,6 +77,10 @@ namespace LUX.Models
             // Single skipped room: lead with the actionable reason
             if (TotalRooms == 1 && SkippedRooms == 1)
                 return "Room could not be analyzed — no openings found";
+
+            // Every room failed with an error: a failure, not a compliance verdict
+            if (TotalRooms > 0 && FailedRooms == TotalRooms)
+                return TotalRooms == 1 ? "The room could not be analyzed" : "No rooms could be analyzed";
 
             int compliantRooms = RoomResults.Count(r => r.Success && IsCompliant(r));
             int analysedRooms  = SuccessfulRooms;

@@ -49,6 +49,14 @@ public class ReportStatsTests
     }
 
     [Fact]
+    public void MainInstruction_WhenEveryRoomFailed_ReportsTheFailure()
+    {
+        var failed = new List<RoomAnalysisResult> { RoomAnalysisResult.Failure(null, "API unreachable"), RoomAnalysisResult.Failure(null, "API unreachable") };
+
+        Assert.Equal("No rooms could be analyzed", new BatchAnalysisResult(failed, TimeSpan.Zero).GetMainInstruction());
+    }
+
+    [Fact]
     public void FilterWarningsAndErrors_KeepsWarnErrorFatalInOrder()
     {
         var entries = Enum.GetValues<LogLevel>().Select(l => new LogEntry("t", l, l.ToString())).ToList();
