@@ -163,10 +163,10 @@ namespace LUX.Utils
             var existing = styles.FirstOrDefault(x => x.Name.Equals(styleName));
             if (existing != null) return existing;
 
+            Transaction? t = null;
             try 
             {
                 bool ownTransaction = !doc.IsModifiable;
-                Transaction? t = null;
                 if (ownTransaction)
                 {
                     t = new Transaction(doc, "Create AVF Debug Style");
@@ -187,6 +187,7 @@ namespace LUX.Utils
             catch (Exception ex)
             {
                 SimpleLogger.Error($"[AvfDebugHelper] Error creating style '{styleName}': {ex.Message}");
+                t?.Dispose(); // rolls back our own transaction if it is still open
                 return null;
             }
         }
