@@ -60,7 +60,7 @@ namespace LUX.Core
             try
             {
                 var manifest = JsonSerializer.Deserialize<UpdateManifest>(
-                    await _http.GetStringAsync(Constants.UpdateManifestUrl).ConfigureAwait(false));
+                    await _http.GetStringAsync(Constants.UpdateManifestUrl, cancellationToken).ConfigureAwait(false));
 
                 if (manifest == null)
                 {
@@ -90,7 +90,7 @@ namespace LUX.Core
             }
             catch (TaskCanceledException)
             {
-                SimpleLogger.Warn("[UpdateCheck] Manifest fetch timed out after 10 s.");
+                SimpleLogger.Warn("[UpdateCheck] Manifest fetch cancelled or timed out after 10 s.");
             }
             catch (JsonException ex)
             {

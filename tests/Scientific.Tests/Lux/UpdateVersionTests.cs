@@ -65,6 +65,8 @@ public class UpdateCheckServiceTests
             Assert.False(result.IsBelowMinSupported);
             Assert.Equal("99.0.0", result.Manifest.Latest);
             Assert.Same(result, Assert.Single(raised));
+            Assert.Null(await UpdateCheckService.Instance.CheckAsync(new CancellationToken(true)));
+            Assert.Single(raised);
 
             body = "<html>not json</html>";
             Assert.Null(await UpdateCheckService.Instance.CheckAsync());
