@@ -137,9 +137,10 @@ namespace LUX
                 var analysisView = new AnalysisSettingsView();
                 Application.RegisterDockablePane(AnalysisPaneId, "Analysis Settings", analysisView);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Ignore if already registered (on reload/ribbon creation)
+                // Already registered (on reload/ribbon creation), or the pane could not be created
+                SimpleLogger.Warn($"[Application] 'Analysis Settings' pane not registered: {ex.Message}");
             }
 
             // 3D Geometry Viewer Pane
@@ -148,9 +149,10 @@ namespace LUX
                 var geometryView = new GeometryView();
                 Application.RegisterDockablePane(GeometryPaneId, "LUX 3D Viewer", geometryView);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Ignore if already registered (on reload/ribbon creation)
+                // Already registered (on reload/ribbon creation), or the pane could not be created
+                SimpleLogger.Warn($"[Application] 'LUX 3D Viewer' pane not registered: {ex.Message}");
             }
 
             // Analysis Log Viewer Pane
@@ -159,9 +161,10 @@ namespace LUX
                 var logView = new LogViewerView();
                 Application.RegisterDockablePane(LogViewerPaneId, "LUX Analysis Log", logView);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Ignore if already registered (on reload/ribbon creation)
+                // Already registered (on reload/ribbon creation), or the pane could not be created
+                SimpleLogger.Warn($"[Application] 'LUX Analysis Log' pane not registered: {ex.Message}");
             }
         }
 
