@@ -53,7 +53,7 @@ namespace LUX.Utils
                     var genericCat  = doc.Settings.Categories.get_Item(BuiltInCategory.OST_GenericModel);
                     if (genericCat == null)
                     {
-                        SimpleLogger.Warn(WarningCode.W4002_ViewNotInitialized,
+                        SimpleLogger.Warn(WarningCode.W0000_Generic,
                             "[ParameterManager] Could not find Generic Models category — parameters not created.");
                         return;
                     }
@@ -79,7 +79,7 @@ namespace LUX.Utils
             catch (Exception ex)
             {
                 // Non-fatal: log and continue — the plugin can still run without these params
-                SimpleLogger.Warn(WarningCode.W4002_ViewNotInitialized,
+                SimpleLogger.Warn(WarningCode.W0000_Generic,
                     $"[ParameterManager] Failed to create analysis parameters: {ex.Message}. " +
                     "Manual overrides (LUX_AnalysisInclude/Exclude) will not be available.");
             }
