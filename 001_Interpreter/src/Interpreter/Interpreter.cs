@@ -103,9 +103,18 @@ namespace Interpreter
 				{
 					script.Execute(scope);
 				}
-				catch (IronPython.Runtime.Exceptions.SystemExitException)
+				catch (IronPython.Runtime.Exceptions.SystemExitException e)
 				{
-					return new ExecutionResult { Ok = true };
+					// Read out the current contents of the stream
+					stream.Position = 0;
+					using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
+					{
+						return new ExecutionResult
+						{
+							Ok = e.GetExitCode(out _) == 0,
+							Output = reader.ReadToEnd()
+						};
+					}
 				}
 				catch (Exception e)
 				{
@@ -162,9 +171,18 @@ namespace Interpreter
 				{
 					script.Execute(scope);
 				}
-				catch (IronPython.Runtime.Exceptions.SystemExitException)
+				catch (IronPython.Runtime.Exceptions.SystemExitException e)
 				{
-					return new ExecutionResult { Ok = true };
+					// Read out the current contents of the stream
+					stream.Position = 0;
+					using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
+					{
+						return new ExecutionResult
+						{
+							Ok = e.GetExitCode(out _) == 0,
+							Output = reader.ReadToEnd()
+						};
+					}
 				}
 				catch (Exception e)
 				{

@@ -59,11 +59,15 @@ public class InterpreterTests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public void SysExit_CountsAsOk(bool statement)
+    public void SysExit_KeepsOutput_AndIsOkOnlyWithStatusZero(bool statement)
     {
-        var result = Run(Create(), statement, "import sys; sys.exit(3)");
+        var failed = Run(Create(), statement, "import sys; print('before'); sys.exit(3)");
+        var done = Run(Create(), statement, "import sys; print('done'); sys.exit()");
 
-        Assert.True(result.Ok);
+        Assert.False(failed.Ok);
+        Assert.Equal("before", failed.Output.TrimEnd());
+        Assert.True(done.Ok);
+        Assert.Equal("done", done.Output.TrimEnd());
     }
 
     [Fact]
