@@ -99,22 +99,15 @@ namespace Interpreter
 					};
 				}
 
+				bool ok = true;
 				try
 				{
 					script.Execute(scope);
 				}
 				catch (IronPython.Runtime.Exceptions.SystemExitException e)
 				{
-					// Read out the current contents of the stream
-					stream.Position = 0;
-					using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
-					{
-						return new ExecutionResult
-						{
-							Ok = e.GetExitCode(out _) == 0,
-							Output = reader.ReadToEnd()
-						};
-					}
+					// sys.exit keeps the output; only exit status 0 is a success
+					ok = e.GetExitCode(out _) == 0;
 				}
 				catch (Exception e)
 				{
@@ -140,7 +133,7 @@ namespace Interpreter
 				{
 					return new ExecutionResult
 					{
-						Ok = true,
+						Ok = ok,
 						Output = reader.ReadToEnd()
 					};
 				}
@@ -167,22 +160,15 @@ namespace Interpreter
 					};
 				}
 
+				bool ok = true;
 				try
 				{
 					script.Execute(scope);
 				}
 				catch (IronPython.Runtime.Exceptions.SystemExitException e)
 				{
-					// Read out the current contents of the stream
-					stream.Position = 0;
-					using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
-					{
-						return new ExecutionResult
-						{
-							Ok = e.GetExitCode(out _) == 0,
-							Output = reader.ReadToEnd()
-						};
-					}
+					// sys.exit keeps the output; only exit status 0 is a success
+					ok = e.GetExitCode(out _) == 0;
 				}
 				catch (Exception e)
 				{
@@ -206,7 +192,7 @@ namespace Interpreter
 				{
 					return new ExecutionResult
 					{
-						Ok = true,
+						Ok = ok,
 						Output = reader.ReadToEnd()
 					};
 				}
